@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -22,6 +23,13 @@ namespace EAGetMail
         public MimeHelper()
         {
 
+        }
+
+        // the charsets that .NET Framework had built in (windows-1252, iso-2022-jp, gb2312, koi8-r...)
+        [ModuleInitializer]
+        internal static void RegisterEncodings()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         }
 
         protected internal static string FromBase64(string text)
@@ -1043,7 +1051,7 @@ namespace EAGetMail
         {
             HeaderEncodingType encoding = encodingType;
 
-            if (encoding == HeaderEncodingType.EncodingDefault)
+            if (encoding == HeaderEncodingType.EncodingAuto)
             {
                 encoding = (NeedsEncoding(fileName)) ? HeaderEncodingType.EncodingBase64 : HeaderEncodingType.EncodingNone;
             }

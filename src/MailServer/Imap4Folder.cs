@@ -10,7 +10,7 @@ namespace EAGetMail
         protected internal string m_fullpath = "";
         protected internal string m_serverpath = "";
         protected internal char m_delimiter = '/';
-        protected internal ArrayList m_ar = new ArrayList();
+        protected internal ArrayList m_subFolders = new ArrayList();
         protected internal string m_imap4flags = "()";
         protected internal string m_uid = "";
 
@@ -70,11 +70,11 @@ namespace EAGetMail
         {
             get
             {
-                int len = m_ar.Count;
+                int len = m_subFolders.Count;
                 Imap4Folder[] subFolders = new Imap4Folder[len];
                 for (int i = 0; i < len; i++)
                 {
-                    subFolders[i] = m_ar[i] as Imap4Folder;
+                    subFolders[i] = m_subFolders[i] as Imap4Folder;
                 }
                 return subFolders;
             }

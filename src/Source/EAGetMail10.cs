@@ -9,23 +9,23 @@ namespace EAGetMail
 
     enum TransferEncodingType
     {
-        EncodingPlain = 0,
-        EncodingUnset = 1,
+        Encoding7Bit = 0,
+        Encoding8Bit = 1,
         EncodingQuotedPrintable = 2,
         EncodingBase64 = 3
     }
 
     enum AuthState
     {
-        Idle = 0,
-        Pending = 1,
+        Normal = 0,
+        EncodingWord = 1,
         Completed = 2
     }
 
     enum ProxyMode
     {
-        ProxyNone = 0,
-        ProxyManual = 1,
-        ProxyAuto = 2
+        IDFormatNormal = 0,
+        IDFormatExchange = 1,
+        IDFormatOther = 2
     }
 }
