@@ -352,7 +352,7 @@ namespace EAGetMail
                     curpos = MailBuffer.StepOne(curpos);
 
                 //03-Dec-2001 11:03:13 -0800 (PST)
-                Regex r = new Regex(@"([0-9]{1,2})[ \t-]+(Jan|Feb|Mar|Apr|May|Jun|Jul|Aug|Sep|Oct|Nov|Dec)[ \t-\r\n]+([0-9]{1,4})[ \t\r\n]+([0-9]{1,2})\:([0-9]{1,2})\:([0-9]{1,2})", RegexOptions.IgnoreCase);
+                Regex r = new Regex(@"([0-9]{1,2})[ \t-]+(Jan|Feb|Mar|Apr|May|Jun|Jul|Aug|Sep|Oct|Nov|Dec)[ \t\r\n-]+([0-9]{1,4})[ \t\r\n]+([0-9]{1,2})\:([0-9]{1,2})\:([0-9]{1,2})", RegexOptions.IgnoreCase);
                 Match m = r.Match(curpos.ToString());//Day,Month,Year,Hour,Minute,Second
                 GroupCollection gs = m.Groups;
                 int nGroupPos=1;
@@ -450,12 +450,12 @@ namespace EAGetMail
                 }
                 else if(MailBuffer.NeqCaseInsensitive(curpos, "CDT", "CDT".Length) == 0)
                 {
-                    sentDateTime=sentDateTime.AddHours(-5);
+                    sentDateTime=sentDateTime.AddHours(5);
                     localtimeoffset = (-5*60);
                 }
                 else if(MailBuffer.NeqCaseInsensitive(curpos, "CST", "CST".Length) == 0)
                 {
-                    sentDateTime=sentDateTime.AddHours(-6);
+                    sentDateTime=sentDateTime.AddHours(6);
                     localtimeoffset = (-6*60);
                 }
                 else

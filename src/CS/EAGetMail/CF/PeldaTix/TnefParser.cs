@@ -354,7 +354,7 @@ namespace EAGetMail
 
 						hAttachment.m_data = new byte[(long)payload_length];
 
-						System.Buffer.BlockCopy(ptrDAT.Buffer, ptrDAT.Index - 12, hAttachment.m_data, 0, (int)payload_length);
+						System.Buffer.BlockCopy(ptrDAT.Buffer, ptrDAT.Index, hAttachment.m_data, 0, (int)payload_length);
 
 						// Don't include Tail "\0";
 						if (hAttachment.m_data[hAttachment.m_data.Length - 1] == 0)
