@@ -66,6 +66,7 @@ namespace EAGetMail
         private bool m_useFallbackSspi;
         private bool m_crlfAfterAppend = true;
         private bool m_hideSecret;
+        private string m_greeting = "";
 
         public MailClient(string licenseCode)
         {
@@ -581,9 +582,11 @@ namespace EAGetMail
             string response = "";
             if (server.Protocol == ServerProtocol.Pop3)
             {
-                // POP3 APOP
+                // POP3 APOP: MD5 of the greeting's <timestamp> followed by the password
+                int open = m_greeting.IndexOf('<');
+                string timestamp = (open == -1) ? "" : m_greeting.Substring(open, m_greeting.IndexOf('>', open) - open + 1);
                 MD5 md5 = new MD5CryptoServiceProvider();
-                byte[] hash = md5.ComputeHash(Encoding.Default.GetBytes(server.Password));
+                byte[] hash = md5.ComputeHash(Encoding.Default.GetBytes(timestamp + server.Password));
                 md5.Clear();
                 StringBuilder digest = new StringBuilder();
                 for (int i = 0; i < hash.Length; i++)
@@ -1048,6 +1051,7 @@ namespace EAGetMail
             string status = "";
             string response = "";
             ReadResponse("*", ref status, ref response);
+            m_greeting = response;
             if (m_server.Protocol == ServerProtocol.Pop3)
             {
                 if (status[0] != '+')
