@@ -2954,7 +2954,7 @@ namespace EAGetMail
             string listText = response;
             string[] lines = listText.Split('\n');
             int lineCount = lines.Length;
-            for (int i = 0; i < lineCount - 1; i++)
+            for (int i = 0; i < lineCount - 2; i++)
             {
                 string line = lines[i];
                 string[] tokens = SplitTokens(line);
@@ -2998,7 +2998,7 @@ namespace EAGetMail
             lines = lsubText.Split('\n');
             lineCount = lines.Length;
             int folderCount = m_allFolders.Count;
-            for (int i = 0; i < lineCount - 1; i++)
+            for (int i = 0; i < lineCount - 2; i++)
             {
                 string[] lsubTokens = SplitTokens(lines[i]);
                 if (lsubTokens.Length >= 5)
