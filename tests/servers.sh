@@ -31,7 +31,7 @@ start_dovecot() {
     for u in "$MAIL_USER" pop imap folder session secure proxy; do
         echo "$u:{PLAIN}$MAIL_PASSWORD"
     done > "$d/passwd"
-    printf '#!/bin/sh\nexec /usr/lib/squid/ntlm_fake_auth "$@"\n' > "$d/ntlm-helper"
+    printf '#!/bin/sh\nexec /usr/lib/squid/ntlm_fake_auth\n' > "$d/ntlm-helper"
     chmod 755 "$d/ntlm-helper"
     chown -R dovecot:dovecot "$d/mail"
     cat > "$d/dovecot.conf" <<CONF
@@ -84,11 +84,17 @@ CONF
     dovecot -c "$d/dovecot.conf"
 }
 
+build_stub() {
+    gcc -shared -fPIC -Wno-deprecated-declarations -o "$root/stubs/secur32/secur32.dll" \
+        "$root/stubs/secur32/secur32.c" -lssl -lcrypto
+}
+
 stop_servers() {
     [ -f "$TEST_HOME/dovecot/dovecot.conf" ] && dovecot -c "$TEST_HOME/dovecot/dovecot.conf" stop 2>/dev/null || true
 }
 
 install_packages
+build_stub
 start_dovecot
 if [ "${1:-}" = "dovecot" ]; then
     echo "Dovecot runs on 127.0.0.1: POP3 $POP3_PORT, IMAP4 $IMAP4_PORT, POP3S $POP3S_PORT, IMAPS $IMAPS_PORT; user $MAIL_USER, password $MAIL_PASSWORD"

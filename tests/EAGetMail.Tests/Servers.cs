@@ -32,6 +32,18 @@ namespace EAGetMail.Tests
             return server;
         }
 
+        // POP3S or IMAPS: SSL from the first byte, on their own ports
+        public static MailServer Secure(MailServer server, SSLConnectType type)
+        {
+            server.SSLConnection = true;
+            server.SSLType = type;
+            if (type != SSLConnectType.ConnectTLS)
+            {
+                server.Port = server.Protocol == ServerProtocol.Pop3 ? Port("POP3S_PORT", 11995) : Port("IMAPS_PORT", 11993);
+            }
+            return server;
+        }
+
         public static MailClient Connect(MailServer server)
         {
             MailClient client = new MailClient("TryIt");
