@@ -10,6 +10,8 @@ chmod 755 "$TEST_HOME"
 
 export MAIL_USER=tester MAIL_PASSWORD=secret
 export POP3_PORT=11110 IMAP4_PORT=11143 POP3S_PORT=11995 IMAPS_PORT=11993
+export SOCKS_PORT=11080 HTTP_PROXY_PORT=13128 HTTP_BASIC_PORT=13129 HTTP_NTLM_PORT=13130
+export PROXY_USER=eagproxy
 
 install_packages() {
     local missing=""
@@ -89,13 +91,89 @@ build_stub() {
         "$root/stubs/secur32/secur32.c" -lssl -lcrypto
 }
 
+# Dante: SOCKS4 and SOCKS5, with or without the username method, checked against a system user
+start_dante() {
+    local d="$TEST_HOME/dante"
+    mkdir -p "$d"
+    id "$PROXY_USER" >/dev/null 2>&1 || useradd -M -s /usr/sbin/nologin "$PROXY_USER"
+    echo "$PROXY_USER:$MAIL_PASSWORD" | chpasswd
+    cat > "$d/danted.conf" <<CONF
+logoutput: $d/danted.log
+internal: 127.0.0.1 port = $SOCKS_PORT
+external: 127.0.0.1
+clientmethod: none
+socksmethod: username none
+user.privileged: root
+user.unprivileged: nobody
+client pass {
+  from: 127.0.0.0/8 to: 0.0.0.0/0
+}
+socks pass {
+  from: 127.0.0.0/8 to: 127.0.0.0/8
+  command: connect
+}
+CONF
+    /usr/sbin/danted -D -f "$d/danted.conf" -p "$d/danted.pid"
+}
+
+# Squid: HTTP CONNECT to 127.0.0.1, one instance with no authentication, one with Basic, one with NTLM
+start_squid() {
+    local name=$1 port=$2 auth=$3
+    local d="$TEST_HOME/squid-$name"
+    mkdir -p "$d"
+    chown proxy:proxy "$d"
+    cat > "$d/squid.conf" <<CONF
+http_port 127.0.0.1:$port
+visible_hostname localhost
+pid_filename $d/squid.pid
+cache_log $d/cache.log
+access_log $d/access.log
+coredump_dir $d
+cache deny all
+shutdown_lifetime 1 seconds
+pinger_enable off
+acl CONNECT method CONNECT
+acl mailhost dst 127.0.0.1
+$auth
+http_access deny !CONNECT
+http_access deny !mailhost
+http_access allow all
+CONF
+    squid -N -f "$d/squid.conf" &
+}
+
+start_proxies() {
+    start_dante
+    local d="$TEST_HOME/squid-basic"
+    mkdir -p "$d"
+    echo "$PROXY_USER:$(openssl passwd -apr1 "$MAIL_PASSWORD")" > "$d/passwd"
+    chmod 644 "$d/passwd"
+    start_squid plain "$HTTP_PROXY_PORT" ""
+    start_squid basic "$HTTP_BASIC_PORT" "auth_param basic program /usr/lib/squid/basic_ncsa_auth $d/passwd
+acl authed proxy_auth REQUIRED
+http_access deny !authed"
+    start_squid ntlm "$HTTP_NTLM_PORT" "auth_param ntlm program /usr/lib/squid/ntlm_fake_auth
+acl authed proxy_auth REQUIRED
+http_access deny !authed"
+    for port in "$SOCKS_PORT" "$HTTP_PROXY_PORT" "$HTTP_BASIC_PORT" "$HTTP_NTLM_PORT"; do
+        for i in $(seq 1 100); do
+            (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break
+            sleep 0.2
+        done
+    done
+}
+
 stop_servers() {
     [ -f "$TEST_HOME/dovecot/dovecot.conf" ] && dovecot -c "$TEST_HOME/dovecot/dovecot.conf" stop 2>/dev/null || true
+    for pid in "$TEST_HOME"/dante/danted.pid "$TEST_HOME"/squid-*/squid.pid; do
+        [ -f "$pid" ] && kill "$(cat "$pid")" 2>/dev/null || true
+    done
 }
 
 install_packages
 build_stub
 start_dovecot
+[ "${1:-}" = "dovecot" ] || start_proxies
 if [ "${1:-}" = "dovecot" ]; then
     echo "Dovecot runs on 127.0.0.1: POP3 $POP3_PORT, IMAP4 $IMAP4_PORT, POP3S $POP3S_PORT, IMAPS $IMAPS_PORT; user $MAIL_USER, password $MAIL_PASSWORD"
     echo "Stop it with: dovecot -c $TEST_HOME/dovecot/dovecot.conf stop"

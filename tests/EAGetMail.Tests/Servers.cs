@@ -44,6 +44,16 @@ namespace EAGetMail.Tests
             return server;
         }
 
+        public static MailServer Proxy(MailServer server, SocksProxyProtocol protocol, string portName, int port, string user = "", string password = "")
+        {
+            server.ProxyProtocol = protocol;
+            server.SocksProxyServer = Host;
+            server.SocksProxyPort = Port(portName, port);
+            server.SocksProxyUser = user;
+            server.SocksProxyPassword = password;
+            return server;
+        }
+
         public static MailClient Connect(MailServer server)
         {
             MailClient client = new MailClient("TryIt");
