@@ -170,11 +170,26 @@ stop_servers() {
     done
 }
 
+# a message with an attachment in the Maildir of $MAIL_USER, for the example
+put_message() {
+    local box="$TEST_HOME/dovecot/mail/$MAIL_USER"
+    mkdir -p "$box/new" "$box/cur" "$box/tmp"
+    printf '%s\r\n' "From: Sender <sender@example.com>" "To: $MAIL_USER@example.com" "Subject: Hello from Dovecot" \
+        "Date: Tue, 03 Dec 2024 11:03:13 +0000" "MIME-Version: 1.0" "Content-Type: multipart/mixed; boundary=b" "" \
+        "--b" "Content-Type: text/plain" "" "Hello." "--b" "Content-Type: text/plain; name=notes.txt" \
+        "Content-Disposition: attachment; filename=notes.txt" "" "Some notes." "--b--" > "$box/new/1733223793.example"
+    chown -R dovecot:dovecot "$TEST_HOME/dovecot/mail"
+}
+
 install_packages
 build_stub
-start_dovecot
-[ "${1:-}" = "dovecot" ] || start_proxies
 if [ "${1:-}" = "dovecot" ]; then
+    start_dovecot
+    put_message
     echo "Dovecot runs on 127.0.0.1: POP3 $POP3_PORT, IMAP4 $IMAP4_PORT, POP3S $POP3S_PORT, IMAPS $IMAPS_PORT; user $MAIL_USER, password $MAIL_PASSWORD"
     echo "Stop it with: dovecot -c $TEST_HOME/dovecot/dovecot.conf stop"
+else
+    trap stop_servers EXIT
+    start_dovecot
+    start_proxies
 fi
