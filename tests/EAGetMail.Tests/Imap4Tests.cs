@@ -26,6 +26,10 @@ namespace EAGetMail.Tests
             MailClient client = Servers.Connect(server);
             Assert.Equal(new[] { "login" }, Servers.Subjects(client));
             client.Quit();
+
+            server = Servers.Imap4("imap");
+            server.Password = "wrong";
+            Assert.Throws<MailServerException>(() => Servers.Connect(server));
         }
 
         [Fact]

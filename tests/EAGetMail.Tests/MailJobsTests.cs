@@ -147,17 +147,19 @@ Hi
             byte[] rtf = Encoding.ASCII.GetBytes("{\\rtf1 Hello TNEF}");
             Tnef tnef = new Tnef();
             tnef.Record(1, 0x00069003, Tnef.Props(Tnef.Binary(0x1009, Tnef.CompressedRtf(rtf))));
+            tnef.Record(1, 0x00069003, Tnef.Props(Tnef.Binary(0x1009, Tnef.UncompressedRtf(rtf))));
             tnef.Record(2, 0x00069002, new byte[14]);
             tnef.Record(2, 0x00018010, Encoding.ASCII.GetBytes("hello.txt\0"));
             tnef.Record(2, 0x0006800f, Encoding.ASCII.GetBytes("Hello attachment"));
             tnef.Record(2, 0x00069005, Tnef.Props());
 
             Attachment[] attachments = Mail.ParseTNEF(tnef.ToArray(), true);
-            Assert.Equal(2, attachments.Length);
+            Assert.Equal(3, attachments.Length);
             Assert.Equal("application/rtf", attachments[0].ContentType);
             Assert.Equal(rtf, attachments[0].Content);
-            Assert.Equal("hello.txt", attachments[1].Name);
-            Assert.Equal("Hello attachment", Encoding.ASCII.GetString(attachments[1].Content));
+            Assert.Equal(rtf, attachments[1].Content);
+            Assert.Equal("hello.txt", attachments[2].Name);
+            Assert.Equal("Hello attachment", Encoding.ASCII.GetString(attachments[2].Content));
 
             Assert.Equal("hello.txt", Assert.Single(Mail.ParseTNEF(tnef.ToArray(), false)).Name);
         }
@@ -328,6 +330,12 @@ Hi
         public static byte[] Named(ushort type, int lid, byte[] value)
         {
             return Prop(type, 0x8001, new byte[16].Concat(BitConverter.GetBytes(0)).Concat(BitConverter.GetBytes(lid)).Concat(value).ToArray());
+        }
+
+        public static byte[] UncompressedRtf(byte[] rtf)
+        {
+            return BitConverter.GetBytes(rtf.Length + 12).Concat(BitConverter.GetBytes(rtf.Length))
+                .Concat(BitConverter.GetBytes(0x414C454D)).Concat(new byte[4]).Concat(rtf).ToArray();
         }
 
         // compressed RTF made of literals only: a zero control byte before each 8 bytes
