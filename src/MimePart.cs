@@ -54,29 +54,26 @@ namespace EAGetMail
         /// </summary>
         public static byte[] GetContent(byte[] data, int start, int length, bool noheader, HeaderCollection headers)
         {
-            MailBuffer body = (MailBuffer)data;
-            body = MailBuffer.StepIndex(body, start);
+            MailBuffer body = MailBuffer.StepIndex((MailBuffer)data, start);
             int end = start + length;
             if (!noheader)
             {
-                byte[] part = new byte[length];
-                Buffer.BlockCopy(data, start, part, 0, length);
-                MailBuffer headerEnd = ((MailBuffer)part).FindEndOfHeader();
-                if (headerEnd != null)
+                MailBuffer headerEnd = body.FindEndOfHeader();
+                if (headerEnd != null && headerEnd.Index <= end)
                 {
-                    body = MailBuffer.StepIndex(body, headerEnd.Index);
-                    length -= headerEnd.Index;
+                    body = headerEnd;
                 }
                 // the line break before a boundary belongs to the boundary
-                if (end < data.Length && length > 0 && data[body.Index + length - 1] == '\n')
+                if (end < data.Length && end > body.Index && data[end - 1] == '\n')
                 {
-                    length--;
-                    if (length > 0 && data[body.Index + length - 1] == '\r')
+                    end--;
+                    if (end > body.Index && data[end - 1] == '\r')
                     {
-                        length--;
+                        end--;
                     }
                 }
             }
+            length = end - body.Index;
 
             string encoding = headers.GetValueOfKey("Content-Transfer-Encoding").Trim().ToLower();
             byte[] output = null;
