@@ -168,6 +168,11 @@ stop_servers() {
     for pid in "$TEST_HOME"/dante/danted.pid "$TEST_HOME"/squid-*/squid.pid; do
         [ -f "$pid" ] && kill "$(cat "$pid")" 2>/dev/null || true
     done
+    # Squid takes a moment to go, and removes its pid file when it has
+    for i in $(seq 1 50); do
+        ls "$TEST_HOME"/squid-*/squid.pid >/dev/null 2>&1 || break
+        sleep 0.2
+    done
 }
 
 # a message with an attachment in the Maildir of $MAIL_USER, for the example
