@@ -553,7 +553,7 @@ namespace EAGetMail
             else
             {
                 string tag = string.Format("A{0}", NextTag().ToString("d4"));
-                m_previousCommand = string.Format("{0} LOGIN {1} {2}\r\n", tag, server.User, server.Password);
+                m_previousCommand = string.Format("{0} LOGIN \"{1}\" \"{2}\"\r\n", tag, server.User.Replace("\\", "\\\\").Replace("\"", "\\\""), server.Password.Replace("\\", "\\\\").Replace("\"", "\\\""));
                 SendHidden(m_previousCommand);
                 ReadResponse(tag, ref status, ref response);
                 if (string.Compare(status, 0, "OK", 0, "OK".Length, true) != 0)
@@ -1299,11 +1299,11 @@ namespace EAGetMail
                     Marshal.WriteIntPtr(m_schannelCredential.Credentials, m_clientCertificate.Context);
                 }
                 m_schannelCredential.Version = SspiNative.SCHANNEL_CRED_VERSION;
-                m_schannelCredential.EnabledProtocols = SspiNative.SP_PROT_TLS1_CLIENT | SspiNative.SP_PROT_SSL3_CLIENT | SspiNative.SP_PROT_SSL2_CLIENT;
+                m_schannelCredential.EnabledProtocols = SspiNative.SP_PROT_TLS1_CLIENT;
                 m_schannelCredential.SupportedAlgCount = 1;
                 m_schannelCredential.SupportedAlgs = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(uint)));
                 Marshal.WriteInt32(m_schannelCredential.SupportedAlgs, (int)SspiNative.SupportedAlgorithm);
-                m_schannelCredential.Flags = SspiNative.SCH_CRED_NO_DEFAULT_CREDS | SspiNative.SCH_CRED_MANUAL_CRED_VALIDATION;
+                m_schannelCredential.Flags = SspiNative.SCH_CRED_NO_DEFAULT_CREDS | SspiNative.SCH_CRED_AUTO_CRED_VALIDATION;
                 IntPtr credentialPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SchannelCredential)));
                 Marshal.StructureToPtr(m_schannelCredential, credentialPtr, deleteOld);
                 IntPtr packageName = Marshal.StringToBSTR(SspiNative.UNISP_NAME);
@@ -4375,6 +4375,23 @@ namespace EAGetMail
                     }
                     byte[] body = new byte[bodySize];
                     Marshal.Copy(OffsetPointer(buffer, headerEnd + 1), body, 0, body.Length);
+                    // a line that starts with "." came byte-stuffed with one more "."
+                    int stuffed = 0;
+                    byte previous = 10;
+                    for (int i = 0; i < body.Length; i++)
+                    {
+                        byte value = body[i];
+                        if (value != 46 || previous != 10)
+                        {
+                            body[i - stuffed] = value;
+                        }
+                        else
+                        {
+                            stuffed++;
+                        }
+                        previous = value;
+                    }
+                    Array.Resize(ref body, body.Length - stuffed);
                     Marshal.FreeHGlobal(buffer);
                     buffer = IntPtr.Zero;
                     m_receivingData = false;

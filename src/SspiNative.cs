@@ -39,11 +39,9 @@ namespace EAGetMail
         public const uint SEC_WINNT_AUTH_IDENTITY_UNICODE = 2;
 
         public const uint SCHANNEL_CRED_VERSION = 4;
-        public const uint SP_PROT_SSL2_CLIENT = 0x00000008;
-        public const uint SP_PROT_SSL3_CLIENT = 0x00000020;
         public const uint SP_PROT_TLS1_CLIENT = 0x00000080;
-        public const uint SCH_CRED_MANUAL_CRED_VALIDATION = 0x00000008;
         public const uint SCH_CRED_NO_DEFAULT_CREDS = 0x00000010;
+        public const uint SCH_CRED_AUTO_CRED_VALIDATION = 0x00000020;
         public const uint SupportedAlgorithm = 0x0000a400; // CALG_RSA_KEYX
         public const string UNISP_NAME = "Microsoft Unified Security Protocol Provider";
 

@@ -27,12 +27,16 @@ install_packages() {
 start_dovecot() {
     local d="$TEST_HOME/dovecot"
     mkdir -p "$d/mail" "$d/run"
-    openssl req -x509 -nodes -newkey rsa:2048 -days 2 -subj "/CN=localhost" \
+    # a certificate for 127.0.0.1 alone, trusted beside the system's ones (the stand-in checks it)
+    openssl req -x509 -nodes -newkey rsa:2048 -days 2 -subj "/CN=127.0.0.1" -addext "subjectAltName=IP:127.0.0.1" \
         -keyout "$d/key.pem" -out "$d/cert.pem" >/dev/null 2>&1
+    cat /etc/ssl/certs/ca-certificates.crt "$d/cert.pem" > "$TEST_HOME/trusted.pem" 2>/dev/null || cp "$d/cert.pem" "$TEST_HOME/trusted.pem"
+    export SSL_CERT_FILE="$TEST_HOME/trusted.pem"
     # a mailbox for each group of tests, so that they do not meet
     for u in "$MAIL_USER" pop imap folder session secure proxy; do
         echo "$u:{PLAIN}$MAIL_PASSWORD"
     done > "$d/passwd"
+    printf '%s\n' 'quoted:{PLAIN}a "b" c\d' >> "$d/passwd"
     printf '#!/bin/sh\nexec /usr/lib/squid/ntlm_fake_auth\n' > "$d/ntlm-helper"
     chmod 755 "$d/ntlm-helper"
     chown -R dovecot:dovecot "$d/mail"
@@ -192,6 +196,7 @@ if [ "${1:-}" = "dovecot" ]; then
     start_dovecot
     put_message
     echo "Dovecot runs on 127.0.0.1: POP3 $POP3_PORT, IMAP4 $IMAP4_PORT, POP3S $POP3S_PORT, IMAPS $IMAPS_PORT; user $MAIL_USER, password $MAIL_PASSWORD"
+    echo "Trust its certificate with: export SSL_CERT_FILE=$SSL_CERT_FILE"
     echo "Stop it with: dovecot -c $TEST_HOME/dovecot/dovecot.conf stop"
 else
     trap stop_servers EXIT

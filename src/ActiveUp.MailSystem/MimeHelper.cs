@@ -510,10 +510,18 @@ namespace EAGetMail
                     if (value == 0x60)
                     {
                         value = 0x20;
+                        // a line of no bytes ends the data
+                        if (lineLength == 0)
+                        {
+                            break;
+                        }
                     }
                     else if (value == 0xd || value == 0xa)
                     {
-                        cursor = MailBuffer.bn(cursor);
+                        if (value == 0xd && cursor.bm() == 0xa)
+                        {
+                            cursor = MailBuffer.bn(cursor);
+                        }
                         if (cursor.bm() == (byte)0)
                         {
                             break;
@@ -708,7 +716,7 @@ namespace EAGetMail
                 }
                 else
                 {
-                    short code = Convert.ToInt16(c);
+                    ushort code = Convert.ToUInt16(c);
                     result.Append(code.ToString("x4"));
                 }
             }
@@ -1126,25 +1134,30 @@ namespace EAGetMail
                     result.Append(encoding.GetString(data, position, (data.Length - position)));
                     break;
                 }
+                // positions count bytes: the chunk ends before a character that it would cut
                 int chunkLength = lineLength;
+                while (encoding.GetDecoder().GetCharCount(data, position, chunkLength, false) < encoding.GetCharCount(data, position, chunkLength))
+                {
+                    chunkLength--;
+                }
                 string segment = encoding.GetString(data, position, chunkLength);
 
                 int breakIndex = -1;
                 while ((breakIndex = segment.IndexOf("\n")) != -1)
                 {
                     result.Append(segment.Substring(0, breakIndex + 1));
+                    position += encoding.GetByteCount(segment.Substring(0, breakIndex + 1));
                     segment = segment.Substring(breakIndex + 1);
-                    position += breakIndex + 1;
                 }
 
-                if (segment.Length >= lineLength)
+                if (encoding.GetByteCount(segment) >= chunkLength)
                 {
-                    if (position + segment.Length + 1 < data.Length)
+                    if (position + chunkLength + 1 < data.Length)
                     {
-                        if (data[position + segment.Length + 1] == 0xd || data[position + segment.Length + 1] == 0xa)
+                        if (data[position + chunkLength + 1] == 0xd || data[position + chunkLength + 1] == 0xa)
                         {
                             result.Append(segment);
-                            position += segment.Length;
+                            position += chunkLength;
                             continue;
                         }
                     }
@@ -1154,13 +1167,13 @@ namespace EAGetMail
                     {
                         result.Append(segment.Substring(0, breakIndex + 1));
                         result.Append(breaker);
-                        position += breakIndex + 1;
+                        position += encoding.GetByteCount(segment.Substring(0, breakIndex + 1));
                     }
                     else
                     {
                         result.Append(segment);
                         result.Append(breaker);
-                        position += segment.Length;
+                        position += chunkLength;
                     }
                 }
 

@@ -3,7 +3,8 @@
  * It exports the functions that EAGetMail's SspiNative declares, with the same structure layouts,
  * and hands the real work on to OpenSSL:
  *  - the Schannel package (UNISP_NAME): a TLS client (TLS 1.2 at most) over memory BIOs;
- *    the server's certificate is not checked (the credential asks for manual validation);
+ *    unless the credential asks for manual validation, the server's certificate is checked
+ *    against OpenSSL's trusted certificates (SSL_CERT_FILE, SSL_CERT_DIR) and the target name;
  *  - the NTLM package: NEGOTIATE, then AUTHENTICATE with an NTLMv2 response.
  * Build: gcc -shared -fPIC -o secur32.dll secur32.c -lssl -lcrypto
  */
@@ -28,6 +29,8 @@ typedef uint32_t ULONG;
 #define SEC_E_INTERNAL_ERROR        ((SECURITY_STATUS)0x80090304)
 #define SEC_E_SECPKG_NOT_FOUND      ((SECURITY_STATUS)0x80090305)
 #define SEC_E_UNSUPPORTED_FUNCTION  ((SECURITY_STATUS)0x80090302)
+#define SEC_E_WRONG_PRINCIPAL       ((SECURITY_STATUS)0x80090322)
+#define SEC_E_UNTRUSTED_ROOT        ((SECURITY_STATUS)0x80090325)
 
 #define SECBUFFER_EMPTY          0
 #define SECBUFFER_DATA           1
@@ -37,6 +40,7 @@ typedef uint32_t ULONG;
 #define SECBUFFER_STREAM_HEADER  7
 #define ISC_REQ_ALLOCATE_MEMORY  0x00000100
 #define SECPKG_ATTR_STREAM_SIZES 4
+#define SCH_CRED_MANUAL_CRED_VALIDATION 0x00000008
 
 #define TLS_HEADER   5
 #define TLS_TRAILER  256
@@ -48,6 +52,9 @@ typedef struct { ULONG cbBuffer; ULONG BufferType; void *pvBuffer; } SecBuffer;
 typedef struct { ULONG ulVersion; ULONG cBuffers; SecBuffer *pBuffers; } SecBufferDesc;
 typedef struct { ULONG fCapabilities; uint16_t wVersion; uint16_t wRPCID; ULONG cbMaxToken; uint16_t *Name; uint16_t *Comment; } SecPkgInfoW;
 typedef struct { ULONG cbHeader; ULONG cbTrailer; ULONG cbMaximumMessage; ULONG cBuffers; ULONG cbBlockSize; } SecPkgContext_StreamSizes;
+typedef struct { ULONG dwVersion; ULONG cCreds; void *paCred; void *hRootStore; ULONG cMappers; void *aphMappers;
+    ULONG cSupportedAlgs; void *palgSupportedAlgs; ULONG grbitEnabledProtocols; ULONG dwMinimumCipherStrength;
+    ULONG dwMaximumCipherStrength; ULONG dwSessionLifespan; ULONG dwFlags; ULONG dwCredFormat; } SCHANNEL_CRED;
 typedef struct { uint16_t *User; ULONG UserLength; uint16_t *Domain; ULONG DomainLength; uint16_t *Password; ULONG PasswordLength; ULONG Flags; } SEC_WINNT_AUTH_IDENTITY_W;
 
 enum { PACKAGE_TLS = 1, PACKAGE_NTLM = 2 };
@@ -126,7 +133,13 @@ SECURITY_STATUS AcquireCredentialsHandleW(uint16_t *principal, uint16_t *package
         cred->package = PACKAGE_TLS;
         cred->ssl_ctx = SSL_CTX_new(TLS_client_method());
         SSL_CTX_set_max_proto_version(cred->ssl_ctx, TLS1_2_VERSION);
-        SSL_CTX_set_verify(cred->ssl_ctx, SSL_VERIFY_NONE, NULL);
+        SCHANNEL_CRED *schannel = auth_data;
+        if (schannel && (schannel->dwFlags & SCH_CRED_MANUAL_CRED_VALIDATION)) {
+            SSL_CTX_set_verify(cred->ssl_ctx, SSL_VERIFY_NONE, NULL);
+        } else {
+            SSL_CTX_set_default_verify_paths(cred->ssl_ctx);
+            SSL_CTX_set_verify(cred->ssl_ctx, SSL_VERIFY_PEER, NULL);
+        }
     } else if (wide_equals(package, "NTLM")) {
         SEC_WINNT_AUTH_IDENTITY_W *identity = auth_data;
         cred->package = PACKAGE_NTLM;
@@ -223,7 +236,11 @@ static SECURITY_STATUS tls_handshake(Context *ctx, SecBufferDesc *input, SecBuff
         used += record;
         result = SSL_do_handshake(ctx->ssl);
         done = result == 1;
-        if (!done && SSL_get_error(ctx->ssl, result) != SSL_ERROR_WANT_READ) return SEC_E_INTERNAL_ERROR;
+        if (!done && SSL_get_error(ctx->ssl, result) != SSL_ERROR_WANT_READ) {
+            long verify = SSL_get_verify_result(ctx->ssl);
+            if (verify == X509_V_ERR_HOSTNAME_MISMATCH || verify == X509_V_ERR_IP_ADDRESS_MISMATCH) return SEC_E_WRONG_PRINCIPAL;
+            return verify != X509_V_OK ? SEC_E_UNTRUSTED_ROOT : SEC_E_INTERNAL_ERROR;
+        }
     }
 
     size_t pending = BIO_ctrl_pending(ctx->out);
@@ -417,6 +434,10 @@ SECURITY_STATUS InitializeSecurityContextW(SecHandle *credential, SecHandle *con
             ctx->out = BIO_new(BIO_s_mem());
             SSL_set_bio(ctx->ssl, ctx->in, ctx->out);
             SSL_set_connect_state(ctx->ssl);
+            /* the target name that the certificate must be for: a host name or an IP address */
+            char name[256] = "";
+            for (size_t i = 0; target && target[i] && i < sizeof(name) - 1; i++) name[i] = (char)target[i];
+            if (name[0] && !X509_VERIFY_PARAM_set1_ip_asc(SSL_get0_param(ctx->ssl), name)) SSL_set1_host(ctx->ssl, name);
         }
     }
     if (new_context) {

@@ -27,6 +27,10 @@ namespace EAGetMail.Tests
             Assert.Equal(new[] { "login" }, Servers.Subjects(client));
             client.Quit();
 
+            server = Servers.Imap4("quoted");
+            server.Password = Servers.QuotedPassword;
+            Servers.Connect(server).Quit();
+
             server = Servers.Imap4("imap");
             server.Password = "wrong";
             Assert.Throws<MailServerException>(() => Servers.Connect(server));

@@ -15,6 +15,12 @@ namespace EAGetMail.Tests
             Assert.Equal("hello.txt", attachment.Name);
             Assert.Equal("Hello, world!\n", Encoding.ASCII.GetString(attachment.Content));
             Assert.Equal("Here is the file.", mail.TextBody.Trim());
+
+            // uuencoded lines that end with a bare line feed
+            mail = new Mail("TryIt");
+            mail.Load(MailTests.Bytes("Content-Type: application/octet-stream; name=two.txt\nContent-Transfer-Encoding: x-uuencode\n\n")
+                .Concat(Encoding.ASCII.GetBytes("begin 644 two.txt\n.2&5L;&\\L('=O<FQD(0H \n.2&5L;&\\L('=O<FQD(0H \n`\nend\n")).ToArray());
+            Assert.Equal("Hello, world!\nHello, world!\n", Encoding.ASCII.GetString(mail.Attachments[0].Content));
         }
 
         internal const string DeliveryStatus =
@@ -152,9 +158,11 @@ Hi
             tnef.Record(2, 0x00018010, Encoding.ASCII.GetBytes("hello.txt\0"));
             tnef.Record(2, 0x0006800f, Encoding.ASCII.GetBytes("Hello attachment"));
             tnef.Record(2, 0x00069005, Tnef.Props());
+            tnef.Record(1, 0x00069003, Tnef.Props(Tnef.Binary(0x1013, Encoding.ASCII.GetBytes("<meta charset=\"iso-8859-2\"><p>Hi</p>"))));
 
             Attachment[] attachments = Mail.ParseTNEF(tnef.ToArray(), true);
-            Assert.Equal(3, attachments.Length);
+            Assert.Equal(4, attachments.Length);
+            Assert.Contains("charset=iso-8859-2;", attachments[3].Headers.GetValueOfKey("Content-Type"));
             Assert.Equal("application/rtf", attachments[0].ContentType);
             Assert.Equal(rtf, attachments[0].Content);
             Assert.Equal(rtf, attachments[1].Content);

@@ -105,6 +105,10 @@ AAECAwQF/w==
                 Assert.Contains("&lt;", Parse("Subject: t\n\na <b>\n").HtmlBody);
                 Assert.Equal(BodyTextFormat.TextBodyOnly, mail.OriginalBodyFormat);
                 Assert.True(mail.Content.Length > 7000);
+
+                File.WriteAllBytes(path, Bytes("From: b@example.com\nReply-To: other@example.com\nSubject: small\n\nx\n"));
+                mail.Load(path, false);
+                Assert.Equal("other@example.com", mail.ReplyTo.Address);
             }
             finally
             {

@@ -11,9 +11,13 @@ namespace EAGetMail.Tests
         public void UserPassListsAndRetrieves()
         {
             Servers.Fill("pop", "first", "second");
+            MailClient imap = Servers.Connect(Servers.Imap4("pop"));
+            imap.Append(imap.Imap4Folders.First(f => f.Name == "INBOX"), Servers.Message("dots", ".one\n..two\nend"));
+            imap.Quit();
             MailClient client = Servers.Connect(Servers.Pop3("pop"));
             MailInfo[] infos = client.GetMailInfos();
-            Assert.Equal(2, infos.Length);
+            Assert.Equal(3, infos.Length);
+            Assert.Equal(".one\r\n..two\r\nend", client.GetMail(infos[2]).TextBody.TrimEnd());
             Assert.Equal(1, infos[0].Index);
             Assert.True(infos[0].Size > 100);
             Assert.NotEqual(infos[0].UIDL, infos[1].UIDL);

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Text;
 using EAGetMail;
 using Xunit;
@@ -43,6 +44,12 @@ namespace EAGetMail.Tests
             Assert.True(info.Size > 300000);
             Assert.Equal(300000, client.GetMail(info).Attachments[0].Content.Length);
             client.Quit();
+
+            // the certificate is for 127.0.0.1 alone
+            MailServer other = Servers.Secure(Servers.Pop3("secure"), SSLConnectType.ConnectSSL);
+            other.Server = "localhost";
+            Win32Exception error = Assert.Throws<Win32Exception>(() => Servers.Connect(other));
+            Assert.Equal(unchecked((int)0x80090322), error.NativeErrorCode); // SEC_E_WRONG_PRINCIPAL
         }
 
         [Fact]

@@ -11,6 +11,7 @@ namespace EAGetMail.Tests
     {
         public const string Host = "127.0.0.1";
         public const string Password = "secret";
+        public const string QuotedPassword = "a \"b\" c\\d"; // the user "quoted" has it
 
         public static int Port(string name, int fallback)
         {

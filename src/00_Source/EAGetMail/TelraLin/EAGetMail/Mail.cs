@@ -1074,6 +1074,7 @@ namespace EAGetMail
         {
             //Update all on demond variable
             m_from = null;
+            m_ReplyTo = null;
             m_attachments.Clear();
             m_headerCollection.Clear();
             m_toCollection.Clear();

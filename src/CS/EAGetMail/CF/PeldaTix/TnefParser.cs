@@ -187,10 +187,10 @@ namespace EAGetMail
 
 		}
 
-		private static string FetchCPGVal(string p_sVal)
+		private static string FetchCPGVal(string p_sVal, string p_sDefault)
 		{
-			// default character-set is utf-8
-			string sCharset_eui = "utf-8";
+			// the character-set of the meta tag, else the default
+			string sCharset_eui = p_sDefault;
 
 			try
 			{
@@ -1431,8 +1431,8 @@ namespace EAGetMail
 									s = System.Text.Encoding.Default.GetString(am.m_data, 0, 2048);
 								}
 
-								FetchCPGVal(s);
-								am.Headers.Add(string.Format("Content-Type:text/html;\r\n\tcharset={0};\r\n\tname=\"{1}\"", MimeHelper.GetCharsetName(m_encoding.CodePage), strAttachmentName));
+								string charset = FetchCPGVal(s, MimeHelper.GetCharsetName(m_encoding.CodePage));
+								am.Headers.Add(string.Format("Content-Type:text/html;\r\n\tcharset={0};\r\n\tname=\"{1}\"", charset, strAttachmentName));
 								m_ar.Add(am);
 							}
 							else if (attPropID == PROP_ID_MESSAGE_CLASS)
