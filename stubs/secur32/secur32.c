@@ -3,8 +3,8 @@
  * It exports the functions that EAGetMail's SspiNative declares, with the same structure layouts,
  * and hands the real work on to OpenSSL:
  *  - the Schannel package (UNISP_NAME): a TLS client (TLS 1.2 at most) over memory BIOs;
- *    unless the credential asks for manual validation, the server's certificate is checked
- *    against OpenSSL's trusted certificates (SSL_CERT_FILE, SSL_CERT_DIR) and the target name;
+ *    the server's certificate is checked against OpenSSL's trusted certificates (SSL_CERT_FILE,
+ *    SSL_CERT_DIR) and the target name, as Schannel does for a credential that asks for auto validation;
  *  - the NTLM package: NEGOTIATE, then AUTHENTICATE with an NTLMv2 response.
  * Build: gcc -shared -fPIC -o secur32.dll secur32.c -lssl -lcrypto
  */
@@ -40,7 +40,6 @@ typedef uint32_t ULONG;
 #define SECBUFFER_STREAM_HEADER  7
 #define ISC_REQ_ALLOCATE_MEMORY  0x00000100
 #define SECPKG_ATTR_STREAM_SIZES 4
-#define SCH_CRED_MANUAL_CRED_VALIDATION 0x00000008
 
 #define TLS_HEADER   5
 #define TLS_TRAILER  256
@@ -52,9 +51,6 @@ typedef struct { ULONG cbBuffer; ULONG BufferType; void *pvBuffer; } SecBuffer;
 typedef struct { ULONG ulVersion; ULONG cBuffers; SecBuffer *pBuffers; } SecBufferDesc;
 typedef struct { ULONG fCapabilities; uint16_t wVersion; uint16_t wRPCID; ULONG cbMaxToken; uint16_t *Name; uint16_t *Comment; } SecPkgInfoW;
 typedef struct { ULONG cbHeader; ULONG cbTrailer; ULONG cbMaximumMessage; ULONG cBuffers; ULONG cbBlockSize; } SecPkgContext_StreamSizes;
-typedef struct { ULONG dwVersion; ULONG cCreds; void *paCred; void *hRootStore; ULONG cMappers; void *aphMappers;
-    ULONG cSupportedAlgs; void *palgSupportedAlgs; ULONG grbitEnabledProtocols; ULONG dwMinimumCipherStrength;
-    ULONG dwMaximumCipherStrength; ULONG dwSessionLifespan; ULONG dwFlags; ULONG dwCredFormat; } SCHANNEL_CRED;
 typedef struct { uint16_t *User; ULONG UserLength; uint16_t *Domain; ULONG DomainLength; uint16_t *Password; ULONG PasswordLength; ULONG Flags; } SEC_WINNT_AUTH_IDENTITY_W;
 
 enum { PACKAGE_TLS = 1, PACKAGE_NTLM = 2 };
@@ -133,13 +129,8 @@ SECURITY_STATUS AcquireCredentialsHandleW(uint16_t *principal, uint16_t *package
         cred->package = PACKAGE_TLS;
         cred->ssl_ctx = SSL_CTX_new(TLS_client_method());
         SSL_CTX_set_max_proto_version(cred->ssl_ctx, TLS1_2_VERSION);
-        SCHANNEL_CRED *schannel = auth_data;
-        if (schannel && (schannel->dwFlags & SCH_CRED_MANUAL_CRED_VALIDATION)) {
-            SSL_CTX_set_verify(cred->ssl_ctx, SSL_VERIFY_NONE, NULL);
-        } else {
-            SSL_CTX_set_default_verify_paths(cred->ssl_ctx);
-            SSL_CTX_set_verify(cred->ssl_ctx, SSL_VERIFY_PEER, NULL);
-        }
+        SSL_CTX_set_default_verify_paths(cred->ssl_ctx);
+        SSL_CTX_set_verify(cred->ssl_ctx, SSL_VERIFY_PEER, NULL);
     } else if (wide_equals(package, "NTLM")) {
         SEC_WINNT_AUTH_IDENTITY_W *identity = auth_data;
         cred->package = PACKAGE_NTLM;
