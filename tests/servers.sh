@@ -143,7 +143,8 @@ http_access deny !CONNECT
 http_access deny !mailhost
 http_access allow all
 CONF
-    squid -N -f "$d/squid.conf" &
+    # each instance under its own service name, so that their shared memory segments do not clash
+    squid -N -n "squid$name" -f "$d/squid.conf" &
 }
 
 start_proxies() {
