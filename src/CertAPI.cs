@@ -349,11 +349,11 @@ namespace EAGetMail
 			
 			MailBuffer part = (MailBuffer)mail.Content;
 			
-			part = MailBuffer.bo(part, mail.firstPartStart);
+			part = MailBuffer.Advance(part, mail.firstPartStart);
 			
 			int contentStart = part.Index;
 			
-			MailBuffer nextPart = part.bs();
+			MailBuffer nextPart = part.NextLine();
 			if (nextPart != null)
 			{
 				contentStart = nextPart.Index;

@@ -178,7 +178,7 @@ namespace EAGetMail
             MailBuffer curstart = UuStart.Copy();
             //check \r\n from \r\nbegin
             if(UuStart.Index + 2 == headerEnd.Index)
-                UuStart = MailBuffer.StepIndex(UuStart, 2);
+                UuStart = MailBuffer.Advance(UuStart, 2);
             if(UuStart.Index < headerEnd.Index)
                 return false;
             MailBuffer bodypoint = UuStart.Copy();
@@ -187,27 +187,27 @@ namespace EAGetMail
             while((curend = MailBuffer.IndexOf(curstart, "\r\nend")) != null)
             {
                 //skip "\r\n" before "end"
-                curend = MailBuffer.StepIndex(curend,"\r\n".Length);
-                curstart = MailBuffer.StepIndex(curstart,"\r\nbegin".Length);
+                curend = MailBuffer.Advance(curend,"\r\n".Length);
+                curstart = MailBuffer.Advance(curstart,"\r\nbegin".Length);
 
                 Attachment att = new Attachment();
                 while(curstart.CurrentChar == ' ')
-                    curstart = MailBuffer.StepOne(curstart);
+                    curstart = MailBuffer.Next(curstart);
                 MailBuffer filestart = curstart.IndexOfAny(" \t\n");
                 if(filestart != null && filestart.CurrentChar != 'n')
                     curstart = filestart.Copy();
                 filestart = curstart.IndexOf('\n');
                 if(filestart == null)
                     return false;
-                string fileName = curstart.ToString(MailBuffer.GetLengthToTail(filestart, curstart)).Trim(" \r\n\t".ToCharArray());
+                string fileName = curstart.ToString(MailBuffer.Distance(filestart, curstart)).Trim(" \r\n\t".ToCharArray());
 
                 //step to file header end
-                filestart = MailBuffer.StepOne(filestart);
+                filestart = MailBuffer.Next(filestart);
 
                 curstart = filestart.Copy();
 
                 att.m_startIndex = curstart.Index;
-                att.m_len = MailBuffer.GetLengthToTail(curend, curstart);	
+                att.m_len = MailBuffer.Distance(curend, curstart);	
 												
                 att.Headers.Add(
                     "Content-Type: " + GetContentTypebyFileName(fileName) + ";\r\n" +
@@ -248,7 +248,7 @@ namespace EAGetMail
             bufferLen += strLocalMimeHint.Length;		
             string strBodyHeaders = "\r\n" + "--" + mimeid + "\r\n" + "Content-Type: text/plain" + "\r\n\r\n";
             bufferLen += strBodyHeaders.Length;
-            bufferLen += MailBuffer.GetLengthToTail(bodypoint, headerEnd);
+            bufferLen += MailBuffer.Distance(bodypoint, headerEnd);
 
             int nPos = 0;
 
@@ -286,8 +286,8 @@ namespace EAGetMail
             System.Buffer.BlockCopy(tmpbyte, 0, newbuf, copyIndex, tmpbyte.Length);
             copyIndex+=tmpbyte.Length;
 
-            System.Buffer.BlockCopy(m_data, headerEnd.Index, newbuf, copyIndex, MailBuffer.GetLengthToTail(bodypoint, headerEnd));
-            copyIndex+=MailBuffer.GetLengthToTail(bodypoint, headerEnd);
+            System.Buffer.BlockCopy(m_data, headerEnd.Index, newbuf, copyIndex, MailBuffer.Distance(bodypoint, headerEnd));
+            copyIndex+=MailBuffer.Distance(bodypoint, headerEnd);
 
             for(int n= 0; n < countUu; n++)
             {
@@ -340,16 +340,16 @@ namespace EAGetMail
                 if(curpos == null)
                     curpos = curstr.Copy();
                 else
-                    curpos = MailBuffer.StepOne(curpos);
+                    curpos = MailBuffer.Next(curpos);
 
                 //ignore Day String
                 MailBuffer helpStr = curpos.Copy();
                 if((curpos = helpStr.IndexOf(',')) != null)
-                    curpos = MailBuffer.StepOne(curpos);
+                    curpos = MailBuffer.Next(curpos);
                 else
                     curpos = helpStr.Copy();
                 while(curpos.CurrentChar == ' ')
-                    curpos = MailBuffer.StepOne(curpos);
+                    curpos = MailBuffer.Next(curpos);
 
                 //03-Dec-2001 11:03:13 -0800 (PST)
                 Regex r = new Regex(@"([0-9]{1,2})[ \t-]+(Jan|Feb|Mar|Apr|May|Jun|Jul|Aug|Sep|Oct|Nov|Dec)[ \t\r\n-]+([0-9]{1,4})[ \t\r\n]+([0-9]{1,2})\:([0-9]{1,2})\:([0-9]{1,2})", RegexOptions.IgnoreCase);
@@ -403,23 +403,23 @@ namespace EAGetMail
 
                 sentDateTime = new DateTime(year, mon, day, hour, minute, second, new System.Globalization.GregorianCalendar());
 
-                curpos = MailBuffer.StepIndex(curpos, timeposend);
+                curpos = MailBuffer.Advance(curpos, timeposend);
 
                 while(curpos.CurrentChar == ' ')
-                    curpos = MailBuffer.StepOne(curpos);
+                    curpos = MailBuffer.Next(curpos);
 
                 bool timeOffsetHint = true;
                 if(curpos.CurrentChar == '+')
                 {
                     //localtime offset defined in '+0800'
-                    curpos = MailBuffer.StepOne(curpos);
+                    curpos = MailBuffer.Next(curpos);
                     if(curpos.Length >=2)
                     {
                         strTemp = curpos.ToString(2);
                         n = Int32.Parse(strTemp);
                         sentDateTime=sentDateTime.AddHours(-n);
                         localtimeoffset = localtimeoffset+n*60;
-                        curpos = MailBuffer.StepIndex(curpos, 2);
+                        curpos = MailBuffer.Advance(curpos, 2);
                         if(curpos.Length >=2)
                         {
                             strTemp = curpos.ToString(2);
@@ -431,14 +431,14 @@ namespace EAGetMail
                 }
                 else if(curpos.CurrentChar == '-')
                 {
-                    curpos = MailBuffer.StepOne(curpos);
+                    curpos = MailBuffer.Next(curpos);
                     if(curpos.Length >= 2)
                     {
                         strTemp = curpos.ToString(2);
                         n = Int32.Parse(strTemp);
                         sentDateTime=sentDateTime.AddHours(n);
                         localtimeoffset = localtimeoffset-n*60;
-                        curpos = MailBuffer.StepIndex(curpos, 2);
+                        curpos = MailBuffer.Advance(curpos, 2);
                         if(curpos.Length >= 2)
                         {
                             strTemp = curpos.ToString(2);
@@ -541,12 +541,12 @@ namespace EAGetMail
 
             //Old Header
             MailBuffer curbuffer = (MailBuffer)m_data;
-            curbuffer = MailBuffer.StepIndex(curbuffer, att.m_startIndex);
-            MailBuffer headerEnd = curbuffer.FindEndOfLine();
+            curbuffer = MailBuffer.Advance(curbuffer, att.m_startIndex);
+            MailBuffer headerEnd = curbuffer.NextLine();
             string oldHeader = "";
             if(headerEnd!=null)
             {
-                oldHeader = curbuffer.ToString(MailBuffer.GetLengthToTail(headerEnd, curbuffer));
+                oldHeader = curbuffer.ToString(MailBuffer.Distance(headerEnd, curbuffer));
                 if(String.Compare(oldHeader, 0, "--", 0, "--".Length, false) != 0)
                     oldHeader = "";
             }
@@ -607,14 +607,14 @@ namespace EAGetMail
                 return;
 			
             MailBuffer curbuffer = (MailBuffer)m_data;
-            curbuffer = MailBuffer.StepIndex(curbuffer, att.m_startIndex);
+            curbuffer = MailBuffer.Advance(curbuffer, att.m_startIndex);
             MailBuffer oldheaderend = curbuffer.FindEndOfHeader();
 			
             if(oldheaderend == null)
                 return;
 			
             //get old header of this attachment
-            byte[] oldheader = new byte[MailBuffer.GetLengthToTail(oldheaderend, curbuffer)];
+            byte[] oldheader = new byte[MailBuffer.Distance(oldheaderend, curbuffer)];
             System.Buffer.BlockCopy(m_data, att.m_startIndex, oldheader, 0, oldheader.Length);
 			
             byte[] tempOutbyte = null;
@@ -1726,7 +1726,7 @@ namespace EAGetMail
         {
             HeaderCollection ht = new HeaderCollection();
             MailBuffer curbuffer = (MailBuffer)bytemsg;
-            curbuffer = MailBuffer.StepIndex(curbuffer, headerStart);
+            curbuffer = MailBuffer.Advance(curbuffer, headerStart);
 		
             MailBuffer headerend = curbuffer.FindEndOfHeader();
 
@@ -1737,7 +1737,7 @@ namespace EAGetMail
 
             if(headerend != null)
             {
-                nextStart = MailBuffer.GetLengthToTail(headerend, curbuffer);
+                nextStart = MailBuffer.Distance(headerend, curbuffer);
                 if(nextStart >= maxheadersize)
                     nextStart = maxheadersize;
 			
@@ -1757,11 +1757,11 @@ namespace EAGetMail
 
             MailBuffer startOfHeader = curbuffer.Copy();
             MailBuffer endOfHeader=startOfHeader.Copy();
-            while((endOfHeader = endOfHeader.FindEndOfLine()) != null)
+            while((endOfHeader = endOfHeader.NextLine()) != null)
             {
                 if(endOfHeader.CurrentChar == ' ' || endOfHeader.CurrentChar == '\t')
                     continue;
-                string header = startOfHeader.ToString(MailBuffer.GetLengthToTail(endOfHeader , startOfHeader)).Trim("\r\n \t".ToCharArray());
+                string header = startOfHeader.ToString(MailBuffer.Distance(endOfHeader , startOfHeader)).Trim("\r\n \t".ToCharArray());
 
                 if(header.Length > 0)
                 {
@@ -1960,7 +1960,7 @@ namespace EAGetMail
             {
                 MimePart ejj = emailArray[n] as MimePart;
                 MailBuffer curstr = (MailBuffer)m_data;
-                curstr = MailBuffer.StepIndex(curstr, ejj.m_startIndex);
+                curstr = MailBuffer.Advance(curstr, ejj.m_startIndex);
                 if(!isAttachment(curstr))
                 {
                     if(m_hasHtmlBody)
@@ -2090,7 +2090,7 @@ namespace EAGetMail
                 firstPartStart = applyPart.m_startIndex;
 		
             MailBuffer curBuffer = (MailBuffer)m_data;
-            curBuffer = MailBuffer.StepIndex(curBuffer, applyPart.m_startIndex);
+            curBuffer = MailBuffer.Advance(curBuffer, applyPart.m_startIndex);
 
             if(isAttachment(curBuffer))
                 return;
@@ -2198,7 +2198,7 @@ namespace EAGetMail
             MailBuffer scan = curbuffer.Copy();
             while(MimeHelper.FindHeaderField(scan, "Content-Type", ref headerValue, ref startIndex, ref endIndex))
             {
-                scan = MailBuffer.StepIndex(scan, endIndex);
+                scan = MailBuffer.Advance(scan, endIndex);
                 contentType = headerValue;
                 if(scan.CurrentChar == '\r' || scan.CurrentChar == '\n')
                     break;
@@ -2231,7 +2231,7 @@ namespace EAGetMail
 
             MailBuffer pStart = curbuffer.Copy();
             MailBuffer curpos = null;
-            while((pStart = pStart.FindEndOfLine()) != null)
+            while((pStart = pStart.NextLine()) != null)
             {
                 if(MailBuffer.NeqCaseInsensitive(pStart, mimetypestr, mimetypestr.Length) == 0)
                 {
@@ -2254,9 +2254,9 @@ namespace EAGetMail
                             if(endsubheaderStart > pStart.Index)
                             {
                                 pStart = pStart.Skip(endsubheaderStart - pStart.Index);
-                                while(pStart.Char() == '\r' || pStart.Char() == '\n')
-                                    pStart = MailBuffer.StepOne(pStart);
-                                MailBuffer subheaderend = pStart.FindEndOfLine();
+                                while(pStart.CurrentChar == '\r' || pStart.CurrentChar == '\n')
+                                    pStart = MailBuffer.Next(pStart);
+                                MailBuffer subheaderend = pStart.NextLine();
                                 if(subheaderend != null)
                                     pStart = subheaderend;
                             }
@@ -2268,7 +2268,7 @@ namespace EAGetMail
                             tmppart.m_len = curpos.Length;
                             if(pStart != null)
                             {
-                                tmppart.m_len = MailBuffer.GetLengthToTail(pStart, curpos);
+                                tmppart.m_len = MailBuffer.Distance(pStart, curpos);
                             }
                             tmppart.m_headerCollection = getOriginalHeaderCollection(curpos.Buffer, curpos.Index);
                             tmpobj.m_subParts.Add(tmppart);
@@ -2281,7 +2281,7 @@ namespace EAGetMail
                         if(MailBuffer.NeqCaseInsensitive(pStart, mimetypestr, mimetypestr.Length) == 0)
                         {
                             if(MailBuffer.Neq(
-                                MailBuffer.StepIndex(pStart.Copy(), mimetypestr.Length), "--", "--".Length) == 0)
+                                MailBuffer.Advance(pStart.Copy(), mimetypestr.Length), "--", "--".Length) == 0)
                                 break;
                             curpos = pStart.Copy();
                         }

@@ -47,29 +47,9 @@ namespace EAGetMail
             get { return m_buffer.Length - m_index; }
         }
 
-        public int m_iLeftLen
-        {
-            get { return Length; }
-        }
-
-        public int yq
-        {
-            get { return Length; }
-        }
-
         public bool AtEnd
         {
             get { return Length <= 0; }
-        }
-
-        public bool ym
-        {
-            get { return AtEnd; }
-        }
-
-        public bool bh()
-        {
-            return AtEnd;
         }
 
         public MailBuffer Copy()
@@ -108,37 +88,13 @@ namespace EAGetMail
             get { return AtEnd ? (byte)0 : m_buffer[m_index]; }
         }
 
-        public byte Peek()
-        {
-            return Current;
-        }
-
-        public byte yo
-        {
-            get { return Current; }
-        }
-
-        public byte bm()
-        {
-            return Current;
-        }
-
-        public byte ReadChar()
-        {
-            return Current;
-        }
-
         public char CurrentChar
         {
             get { return (char)Current; }
         }
 
-        public char Char()
-        {
-            return CurrentChar;
-        }
-
-        public char yp
+        /// <summary>The char at the cursor, lower-cased.</summary>
+        public char LowerCaseChar
         {
             get { return char.ToLower(CurrentChar); }
         }
@@ -158,47 +114,12 @@ namespace EAGetMail
             return cursor.Skip(count);
         }
 
-        public static MailBuffer StepIndex(MailBuffer cursor, int count)
-        {
-            return cursor.Skip(count);
-        }
-
-        public static MailBuffer ByPass(MailBuffer cursor, int count)
-        {
-            return cursor.Skip(count);
-        }
-
-        public static MailBuffer bo(MailBuffer cursor, int count)
-        {
-            return cursor.Skip(count);
-        }
-
         public static MailBuffer Next(MailBuffer cursor)
         {
             return cursor.Skip(1);
         }
 
-        public static MailBuffer StepOne(MailBuffer cursor)
-        {
-            return cursor.Skip(1);
-        }
-
-        public static MailBuffer ByPassCur(MailBuffer cursor)
-        {
-            return cursor.Skip(1);
-        }
-
-        public static MailBuffer bn(MailBuffer cursor)
-        {
-            return cursor.Skip(1);
-        }
-
         public static MailBuffer Previous(MailBuffer cursor)
-        {
-            return cursor.Skip(-1);
-        }
-
-        public static MailBuffer StepBack(MailBuffer cursor)
         {
             return cursor.Skip(-1);
         }
@@ -209,22 +130,12 @@ namespace EAGetMail
             return end.m_index - start.m_index;
         }
 
-        public static int GetLengthToTail(MailBuffer end, MailBuffer start)
-        {
-            return Distance(end, start);
-        }
-
-        public static int bq(MailBuffer end, MailBuffer start)
-        {
-            return Distance(end, start);
-        }
-
         public static bool IsGreaterThan(MailBuffer cursor, MailBuffer other)
         {
             return cursor.m_index > other.m_index;
         }
 
-        public static bool bk(MailBuffer cursor, MailBuffer end)
+        public static bool IsLessThan(MailBuffer cursor, MailBuffer end)
         {
             return cursor.m_index < end.m_index;
         }
@@ -269,16 +180,6 @@ namespace EAGetMail
             return i == -1 ? null : new MailBuffer(cursor.m_buffer, cursor.m_index + i);
         }
 
-        public static MailBuffer Find(MailBuffer cursor, string text)
-        {
-            return IndexOf(cursor, text);
-        }
-
-        public static MailBuffer cc(MailBuffer cursor, string text)
-        {
-            return IndexOf(cursor, text);
-        }
-
         /// <summary>0 when the first count chars at the cursor are those of text.</summary>
         public static int Neq(MailBuffer cursor, string text, int count)
         {
@@ -290,36 +191,21 @@ namespace EAGetMail
             return string.Compare(cursor.ToString(count), 0, text, 0, count, StringComparison.OrdinalIgnoreCase);
         }
 
-        public static int cb(MailBuffer cursor, string text, int count)
-        {
-            return NeqCaseInsensitive(cursor, text, count);
-        }
-
         #endregion
 
         #region lines and headers
 
         /// <summary>The start of the next line, or null.</summary>
-        public MailBuffer FindEndOfLine()
+        public MailBuffer NextLine()
         {
             MailBuffer end = IndexOf((byte)10);
             return end == null ? null : end.Skip(1);
         }
 
-        public MailBuffer NextLine()
-        {
-            return FindEndOfLine();
-        }
-
-        public MailBuffer bs()
-        {
-            return FindEndOfLine();
-        }
-
         /// <summary>Where the empty line that ends the headers starts, or null.</summary>
         public MailBuffer FindStartOfBody()
         {
-            for (MailBuffer line = this; line != null; line = line.FindEndOfLine())
+            for (MailBuffer line = this; line != null; line = line.NextLine())
             {
                 if (line.Current == 10 || (line.Current == 13 && line.Length > 1 && line.m_buffer[line.m_index + 1] == 10))
                 {
@@ -333,12 +219,7 @@ namespace EAGetMail
         public MailBuffer FindEndOfHeader()
         {
             MailBuffer start = FindStartOfBody();
-            return start == null ? null : start.FindEndOfLine();
-        }
-
-        public MailBuffer FindHeaderEnd()
-        {
-            return FindEndOfHeader();
+            return start == null ? null : start.NextLine();
         }
 
         #endregion

@@ -368,7 +368,7 @@ namespace EAGetMail
                 result.Append(rest.ToString(MailBuffer.Distance(pos, rest)));
                 pos.SetByte(43);
                 pos = MailBuffer.Next(pos);
-                if (pos.Peek() == 45)
+                if (pos.Current == 45)
                 {
                     pos = MailBuffer.Next(pos);
                     rest = pos.Copy();
@@ -1093,10 +1093,10 @@ namespace EAGetMail
             string pair = "";
             while ((pos = pos.IndexOfAny(delimiters)) != null)
             {
-                MailBuffer open = opens.IndexOf(pos.Peek());
+                MailBuffer open = opens.IndexOf(pos.Current);
                 if (open != null && pair.Length == 0)
                 {
-                    openChar = pos.Peek();
+                    openChar = pos.Current;
                     closeChar = Convert.ToByte(closeChars[MailBuffer.Distance(open, opens)]);
                     delimiters = string.Format("{0}{1}", Convert.ToChar(openChar), Convert.ToChar(closeChar));
                     pair = delimiters;
@@ -1104,19 +1104,19 @@ namespace EAGetMail
                     depth++;
                     continue;
                 }
-                if (pos.Peek() == closeChar)
+                if (pos.Current == closeChar)
                 {
                     depth--;
                     pos = MailBuffer.Next(pos);
                 }
-                else if (pos.Peek() == openChar)
+                else if (pos.Current == openChar)
                 {
                     depth++;
                     pos = MailBuffer.Next(pos);
                 }
                 if (depth <= 0)
                 {
-                    if (pos.Peek() == 0 || seps.IndexOf(pos.Peek()) != null)
+                    if (pos.Current == 0 || seps.IndexOf(pos.Current) != null)
                     {
                         pair = "";
                         delimiters = string.Format("{0}{1}", separators, openChars);
@@ -1126,7 +1126,7 @@ namespace EAGetMail
                         {
                             tokens.Add(token);
                         }
-                        if (pos.Peek() == 0)
+                        if (pos.Current == 0)
                         {
                             start = null;
                             break;
@@ -2245,7 +2245,7 @@ namespace EAGetMail
             HeaderCollection headers = new HeaderCollection();
             MailBuffer cursor = (MailBuffer)data;
             cursor = MailBuffer.Advance(cursor, offset);
-            MailBuffer end = cursor.FindHeaderEnd();
+            MailBuffer end = cursor.FindEndOfHeader();
             byte[] bytes = null;
             int limit = 0x5000;
             int length;
@@ -3512,7 +3512,7 @@ namespace EAGetMail
                     break;
                 }
                 MailBuffer search = (MailBuffer)line.ToUpper();
-                search = MailBuffer.Find(search, "SEARCH ");
+                search = MailBuffer.IndexOf(search, "SEARCH ");
                 if (search == null)
                 {
                     cursor = MailBuffer.Advance(cursor, line.Length);
@@ -3595,7 +3595,7 @@ namespace EAGetMail
                             break;
                         }
                         MailBuffer fetch = (MailBuffer)line.ToUpper();
-                        fetch = MailBuffer.Find(fetch, "FETCH ");
+                        fetch = MailBuffer.IndexOf(fetch, "FETCH ");
                         if (fetch == null)
                         {
                             cursor = MailBuffer.Advance(cursor, line.Length);
@@ -3608,7 +3608,7 @@ namespace EAGetMail
                                 fetch = MailBuffer.Next(fetch);
                             }
                             MailInfo mailInfo = new MailInfo();
-                            MailBuffer item = MailBuffer.Find(fetch, "UID ");
+                            MailBuffer item = MailBuffer.IndexOf(fetch, "UID ");
                             if (item != null)
                             {
                                 item = MailBuffer.Advance(item, "UID ".Length);
@@ -3617,7 +3617,7 @@ namespace EAGetMail
                                 uidText = uidText.Trim(" )\t".ToCharArray());
                                 mailInfo.UIDL = uidText;
                             }
-                            item = MailBuffer.Find(fetch, "RFC822.SIZE ");
+                            item = MailBuffer.IndexOf(fetch, "RFC822.SIZE ");
                             if (item != null)
                             {
                                 item = MailBuffer.Advance(item, "RFC822.SIZE ".Length);
@@ -3632,7 +3632,7 @@ namespace EAGetMail
                                 {
                                 }
                             }
-                            item = MailBuffer.Find(fetch, "FLAGS ");
+                            item = MailBuffer.IndexOf(fetch, "FLAGS ");
                             if (item != null)
                             {
                                 item = MailBuffer.Advance(item, "FLAGS ".Length);
@@ -3842,7 +3842,7 @@ namespace EAGetMail
                     break;
                 }
                 MailBuffer fetch = (MailBuffer)fetchLine.ToUpper();
-                fetch = MailBuffer.Find(fetch, "FETCH ");
+                fetch = MailBuffer.IndexOf(fetch, "FETCH ");
                 if (fetch == null)
                 {
                     cursor = MailBuffer.Advance(cursor, fetchLine.Length);
@@ -3855,7 +3855,7 @@ namespace EAGetMail
                         fetch = MailBuffer.Next(fetch);
                     }
                     MailInfo mailInfo = new MailInfo();
-                    MailBuffer item = MailBuffer.Find(fetch, "UID ");
+                    MailBuffer item = MailBuffer.IndexOf(fetch, "UID ");
                     if (item != null)
                     {
                         item = MailBuffer.Advance(item, "UID ".Length);
@@ -3864,7 +3864,7 @@ namespace EAGetMail
                         uidText = uidText.Trim(" )\t".ToCharArray());
                         mailInfo.UIDL = uidText;
                     }
-                    item = MailBuffer.Find(fetch, "RFC822.SIZE ");
+                    item = MailBuffer.IndexOf(fetch, "RFC822.SIZE ");
                     if (item != null)
                     {
                         item = MailBuffer.Advance(item, "RFC822.SIZE ".Length);
@@ -3879,7 +3879,7 @@ namespace EAGetMail
                         {
                         }
                     }
-                    item = MailBuffer.Find(fetch, "FLAGS ");
+                    item = MailBuffer.IndexOf(fetch, "FLAGS ");
                     if (item != null)
                     {
                         item = MailBuffer.Advance(item, "FLAGS ".Length);
@@ -4433,7 +4433,7 @@ namespace EAGetMail
                             break;
                         }
                         MailBuffer fetch = (MailBuffer)line.ToUpper();
-                        fetch = MailBuffer.Find(fetch, "FETCH ");
+                        fetch = MailBuffer.IndexOf(fetch, "FETCH ");
                         if (fetch == null)
                         {
                             cursor = MailBuffer.Advance(cursor, line.Length);
@@ -4445,7 +4445,7 @@ namespace EAGetMail
                             {
                                 fetch = MailBuffer.Next(fetch);
                             }
-                            MailBuffer flagsPos = MailBuffer.Find(fetch, "FLAGS ");
+                            MailBuffer flagsPos = MailBuffer.IndexOf(fetch, "FLAGS ");
                             if (flagsPos == null)
                             {
                                 break;

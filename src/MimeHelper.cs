@@ -209,35 +209,35 @@ namespace EAGetMail
 
         public static string DecodeEncodedWords(MailBuffer source, string charset, ref string usedCharset)
         {
-            if (source.yq == 0)
+            if (source.Length == 0)
             {
                 return "";
             }
 
             usedCharset = charset;
             MailBuffer cursor = source.Copy();
-            byte[] data = new byte[cursor.yq];
+            byte[] data = new byte[cursor.Length];
             MailBuffer marker = null;
             int length = 0;
             bool hasEncodedWords = true;
 
-            if ((MailBuffer.cc(cursor, "=?")) == null)
+            if ((MailBuffer.IndexOf(cursor, "=?")) == null)
             {
                 hasEncodedWords = false;
             }
 
-            while (!cursor.ym)
+            while (!cursor.AtEnd)
             {
-                if (cursor.yo == 13)
+                if (cursor.Current == 13)
                 {
-                    cursor = MailBuffer.bn(cursor);
-                    if (cursor.yo == 10)
+                    cursor = MailBuffer.Next(cursor);
+                    if (cursor.Current == 10)
                     {
-                        cursor = MailBuffer.bn(cursor);
+                        cursor = MailBuffer.Next(cursor);
 
-                        if (cursor.yo == 32 || cursor.yo == 9)
+                        if (cursor.Current == 32 || cursor.Current == 9)
                         {
-                            cursor = MailBuffer.bn(cursor);
+                            cursor = MailBuffer.Next(cursor);
                             if (!hasEncodedWords)
                             {
                                 data[length] = 32;
@@ -246,12 +246,12 @@ namespace EAGetMail
                         }
                     }
                 }
-                else if (cursor.yo == 10)
+                else if (cursor.Current == 10)
                 {
-                    cursor = MailBuffer.bn(cursor);
-                    if (cursor.yo == 32 || cursor.yo == 9)
+                    cursor = MailBuffer.Next(cursor);
+                    if (cursor.Current == 32 || cursor.Current == 9)
                     {
-                        cursor = MailBuffer.bn(cursor);
+                        cursor = MailBuffer.Next(cursor);
                         if (!hasEncodedWords)
                         {
                             data[length] = 32;
@@ -261,9 +261,9 @@ namespace EAGetMail
                 }
                 else
                 {
-                    data[length] = cursor.yo;
+                    data[length] = cursor.Current;
                     length++;
-                    cursor = MailBuffer.bn(cursor);
+                    cursor = MailBuffer.Next(cursor);
                 }
             }
 
@@ -296,22 +296,22 @@ namespace EAGetMail
             cursor = (MailBuffer)data;
             MailBuffer rest = cursor;
             StringBuilder result = new StringBuilder();
-            while ((cursor = MailBuffer.cc(rest, "=?")) != null)
+            while ((cursor = MailBuffer.IndexOf(rest, "=?")) != null)
             {
-                int plainLength = MailBuffer.bq(cursor, rest);
+                int plainLength = MailBuffer.Distance(cursor, rest);
                 if (plainLength > 0)
                 {
                     result.Append(encoding.GetString(rest.Buffer, rest.Index, plainLength));
                 }
-                cursor = MailBuffer.bo(cursor, "=?".Length);
+                cursor = MailBuffer.Advance(cursor, "=?".Length);
                 marker = cursor.IndexOf((byte)'?');
                 if (marker == null)
                 {
                     break;
                 }
 
-                string wordCharset = encoding.GetString(cursor.Buffer, cursor.Index, MailBuffer.bq(marker, cursor));
-                marker = MailBuffer.bn(marker);
+                string wordCharset = encoding.GetString(cursor.Buffer, cursor.Index, MailBuffer.Distance(marker, cursor));
+                marker = MailBuffer.Next(marker);
                 try
                 {
                     encoding = Encoding.GetEncoding(wordCharset);
@@ -327,12 +327,12 @@ namespace EAGetMail
                 }
 
                 bool quotedPrintable = false;
-                if (marker.yp == 'b')
+                if (marker.LowerCaseChar == 'b')
                 {
                     quotedPrintable = false;
 
                 }
-                else if (marker.yp == 'q')
+                else if (marker.LowerCaseChar == 'q')
                 {
                     quotedPrintable = true;
                 }
@@ -341,23 +341,23 @@ namespace EAGetMail
                     break;
                 }
 
-                marker = MailBuffer.bn(marker);
-                if (marker.yo != '?')
+                marker = MailBuffer.Next(marker);
+                if (marker.Current != '?')
                 {
                     break;
                 }
-                marker = MailBuffer.bn(marker);
+                marker = MailBuffer.Next(marker);
                 cursor = marker.Copy();
-                marker = MailBuffer.cc(cursor, "?=");
+                marker = MailBuffer.IndexOf(cursor, "?=");
                 if (marker == null)
                 {
                     break;
                 }
 
-                if (MailBuffer.bq(marker, cursor) > 0)
+                if (MailBuffer.Distance(marker, cursor) > 0)
                 {
-                    byte[] encoded = new byte[MailBuffer.bq(marker, cursor)];
-                    Buffer.BlockCopy(cursor.Buffer, cursor.Index, encoded, 0, MailBuffer.bq(marker, cursor));
+                    byte[] encoded = new byte[MailBuffer.Distance(marker, cursor)];
+                    Buffer.BlockCopy(cursor.Buffer, cursor.Index, encoded, 0, MailBuffer.Distance(marker, cursor));
                     if (quotedPrintable)
                     {
                         for (int count = encoded.Length, i = 0; i < count; i++)
@@ -385,15 +385,15 @@ namespace EAGetMail
                     }
                 }
 
-                marker = MailBuffer.bo(marker, "?=".Length);
+                marker = MailBuffer.Advance(marker, "?=".Length);
 
                 rest = marker.Copy();
 
             }
 
-            if (!rest.ym)
+            if (!rest.AtEnd)
             {
-                result.Append(encoding.GetString(rest.Buffer, rest.Index, rest.yq));
+                result.Append(encoding.GetString(rest.Buffer, rest.Index, rest.Length));
             }
 
             return result.ToString();
@@ -478,22 +478,22 @@ namespace EAGetMail
             int lineLength = 0;
             int groupIndex = 0;
             MailBuffer cursor = (MailBuffer)source;
-            cursor = MailBuffer.bo(cursor, offset);
+            cursor = MailBuffer.Advance(cursor, offset);
             MailBuffer nextLine;
 
             /* skip begin line */
-            if (MailBuffer.cb(cursor, "begin", "begin".Length) == 0)
+            if (MailBuffer.NeqCaseInsensitive(cursor, "begin", "begin".Length) == 0)
             {
-                nextLine = cursor.bs();
+                nextLine = cursor.NextLine();
                 if (nextLine != null)
                 {
-                    count -= MailBuffer.bq(nextLine, cursor);
+                    count -= MailBuffer.Distance(nextLine, cursor);
                     cursor = nextLine.Copy();
                 }
             }
 
             MailBuffer end = cursor.Copy();
-            end = MailBuffer.bo(end, count);
+            end = MailBuffer.Advance(end, count);
             byte value;
 
             int bytesToWrite = 0;
@@ -504,8 +504,8 @@ namespace EAGetMail
                 groupIndex = 0;
                 do
                 {
-                    value = cursor.bm();
-                    cursor = MailBuffer.bn(cursor);
+                    value = cursor.Current;
+                    cursor = MailBuffer.Next(cursor);
 
                     if (value == 0x60)
                     {
@@ -518,11 +518,11 @@ namespace EAGetMail
                     }
                     else if (value == 0xd || value == 0xa)
                     {
-                        if (value == 0xd && cursor.bm() == 0xa)
+                        if (value == 0xd && cursor.Current == 0xa)
                         {
-                            cursor = MailBuffer.bn(cursor);
+                            cursor = MailBuffer.Next(cursor);
                         }
-                        if (cursor.bm() == (byte)0)
+                        if (cursor.Current == (byte)0)
                         {
                             break;
                         }
@@ -548,7 +548,7 @@ namespace EAGetMail
                             groupIndex++;
                         }
                     }
-                } while (MailBuffer.bk(cursor, end) && groupIndex < 4);
+                } while (MailBuffer.IsLessThan(cursor, end) && groupIndex < 4);
 
                 if (lineLength == 0)
                 {
@@ -1501,7 +1501,7 @@ namespace EAGetMail
         public static bool ParseHeaderValue(MailBuffer source, ref string value)
         {
             value = "";
-            if (source.bh())
+            if (source.AtEnd)
             {
                 return false;
             }
@@ -1514,7 +1514,7 @@ namespace EAGetMail
             }
             else
             {
-                value = source.ToString(MailBuffer.bq(separator, source));
+                value = source.ToString(MailBuffer.Distance(separator, source));
             }
 
             value = value.Trim(" \r\n\t;".ToCharArray());
@@ -1525,14 +1525,14 @@ namespace EAGetMail
         public static bool GetParameterValue(MailBuffer source, string name, ref string value)
         {
             value = "";
-            if (source.bh() || name.Length == 0)
+            if (source.AtEnd || name.Length == 0)
             {
                 return false;
             }
 
             MailBuffer cursor = source.Copy();
 
-            if (cursor.yq == 0)
+            if (cursor.Length == 0)
             {
                 return false;
             }
@@ -1540,51 +1540,51 @@ namespace EAGetMail
             cursor = cursor.IndexOf((byte)';');
             while (cursor != null)
             {
-                while (cursor.yo == ';'
-                       || cursor.yo == ' '
-                       || cursor.yo == '\t'
-                       || cursor.yo == '\r'
-                       || cursor.yo == '\n'
+                while (cursor.Current == ';'
+                       || cursor.Current == ' '
+                       || cursor.Current == '\t'
+                       || cursor.Current == '\r'
+                       || cursor.Current == '\n'
                        )
                 {
-                    cursor = MailBuffer.bn(cursor);
+                    cursor = MailBuffer.Next(cursor);
                 }
 
-                if (cursor.ym)
+                if (cursor.AtEnd)
                 {
                     return false;
                 }
 
-                if (MailBuffer.cb(cursor, name, name.Length) == 0)
+                if (MailBuffer.NeqCaseInsensitive(cursor, name, name.Length) == 0)
                 {
-                    cursor = MailBuffer.bo(cursor, name.Length);
+                    cursor = MailBuffer.Advance(cursor, name.Length);
 
-                    while (cursor.yo == ' '
-                        || cursor.yo == '\t'
-                        || cursor.yo == '\r'
-                        || cursor.yo == '\n')
+                    while (cursor.Current == ' '
+                        || cursor.Current == '\t'
+                        || cursor.Current == '\r'
+                        || cursor.Current == '\n')
                     {
-                        cursor = MailBuffer.bn(cursor);
+                        cursor = MailBuffer.Next(cursor);
                     }
 
-                    if (cursor.ym)
+                    if (cursor.AtEnd)
                     {
                         break;
                     }
 
-                    if (cursor.yo == '=')
+                    if (cursor.Current == '=')
                     {
-                        cursor = MailBuffer.bn(cursor);
+                        cursor = MailBuffer.Next(cursor);
 
-                        while (cursor.yo == ' '
-                            || cursor.yo == '\t'
-                            || cursor.yo == '\r'
-                            || cursor.yo == '\n')
+                        while (cursor.Current == ' '
+                            || cursor.Current == '\t'
+                            || cursor.Current == '\r'
+                            || cursor.Current == '\n')
                         {
-                            cursor = MailBuffer.bn(cursor);
+                            cursor = MailBuffer.Next(cursor);
                         }
 
-                        if (cursor.ym)
+                        if (cursor.AtEnd)
                         {
                             return true;
                         }
@@ -1592,9 +1592,9 @@ namespace EAGetMail
                         byte terminator = (byte)(';');
 
 
-                        if (cursor.yo == '"')
+                        if (cursor.Current == '"')
                         {
-                            cursor = MailBuffer.bn(cursor);
+                            cursor = MailBuffer.Next(cursor);
                             terminator = (byte)'"';
                         }
 
@@ -1606,7 +1606,7 @@ namespace EAGetMail
                         }
                         else
                         {
-                            value = cursor.ToString(MailBuffer.bq(valueEnd, cursor));
+                            value = cursor.ToString(MailBuffer.Distance(valueEnd, cursor));
                         }
 
                         value = value.Trim(" \r\n\t;\"".ToCharArray());
@@ -1631,7 +1631,7 @@ namespace EAGetMail
                 return false;
             }
 
-            if (cursor.bh())
+            if (cursor.AtEnd)
             {
                 return false;
             }
@@ -1640,26 +1640,26 @@ namespace EAGetMail
             {
                 if (!firstLine)
                 {
-                    if (cursor.ym)
+                    if (cursor.AtEnd)
                     {
                         return false;
                     }
 
-                    cursor = cursor.bs();
+                    cursor = cursor.NextLine();
                     if (cursor == null)
                     {
                         return false;
                     }
 
-                    if (cursor.yo == ' ')
+                    if (cursor.Current == ' ')
                     {
                         continue;
                     }
-                    else if (cursor.yo == '\t')
+                    else if (cursor.Current == '\t')
                     {
                         continue;
                     }
-                    else if (cursor.yo == '\r' || cursor.yo == '\n')
+                    else if (cursor.Current == '\r' || cursor.Current == '\n')
                     {
                         return false;
                     }
@@ -1667,36 +1667,36 @@ namespace EAGetMail
 
                 firstLine = false;
 
-                if (MailBuffer.cb(cursor, name, name.Length) == 0)
+                if (MailBuffer.NeqCaseInsensitive(cursor, name, name.Length) == 0)
                 {
                     start = cursor.Index;
-                    cursor = MailBuffer.bo(cursor, name.Length);
-                    if (cursor.yo == ':')
+                    cursor = MailBuffer.Advance(cursor, name.Length);
+                    if (cursor.Current == ':')
                     {
                         break;
                     }
                 }
             }
-            cursor = MailBuffer.bn(cursor);
+            cursor = MailBuffer.Next(cursor);
 
             MailBuffer lineCursor = cursor.Copy();
             bool valueFound = false;
 
             while (true)
             {
-                MailBuffer nextLine = lineCursor.bs();
+                MailBuffer nextLine = lineCursor.NextLine();
                 if (nextLine == null)
                 {
                     break;
                 }
 
-                if (nextLine.yo == ' ' || nextLine.yo == '\t')
+                if (nextLine.Current == ' ' || nextLine.Current == '\t')
                 {
                     lineCursor = nextLine.Copy();
                     continue;
                 }
 
-                value = cursor.ToString(MailBuffer.bq(nextLine, cursor));
+                value = cursor.ToString(MailBuffer.Distance(nextLine, cursor));
                 valueFound = true;
                 break;
             }
@@ -1705,7 +1705,7 @@ namespace EAGetMail
             {
                 value = cursor.ToString();
             }
-            end = MailBuffer.bq(cursor, source) + value.Length;
+            end = MailBuffer.Distance(cursor, source) + value.Length;
             value = value.Trim("\r\n \t".ToCharArray());
 
             return true;

@@ -54,7 +54,7 @@ namespace EAGetMail
         /// </summary>
         public static byte[] GetContent(byte[] data, int start, int length, bool noheader, HeaderCollection headers)
         {
-            MailBuffer body = MailBuffer.StepIndex((MailBuffer)data, start);
+            MailBuffer body = MailBuffer.Advance((MailBuffer)data, start);
             int end = start + length;
             if (!noheader)
             {

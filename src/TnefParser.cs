@@ -146,7 +146,7 @@ namespace EAGetMail
 
 		private bool ReadBuffer(byte[] buffer, int ireadlen)
 		{
-			if (this.m_DATA.m_iLeftLen < ireadlen)
+			if (this.m_DATA.Length < ireadlen)
 			{
 				return false;
 			}
@@ -160,14 +160,14 @@ namespace EAGetMail
 				);
 
 
-			this.m_DATA = MailBuffer.ByPass(this.m_DATA, ireadlen);
+			this.m_DATA = MailBuffer.Advance(this.m_DATA, ireadlen);
 
 			return true;
 		}
 
 		private static bool ReadBytesFromptrDAT(MailBuffer pptrDAT, byte[] buffer, int ireadlen)
 		{
-			if (pptrDAT.m_iLeftLen < ireadlen)
+			if (pptrDAT.Length < ireadlen)
 			{
 				return false;
 			}
@@ -181,7 +181,7 @@ namespace EAGetMail
 				);
 
 
-			pptrDAT = MailBuffer.ByPass(pptrDAT, ireadlen);
+			pptrDAT = MailBuffer.Advance(pptrDAT, ireadlen);
 
 			return true;
 
@@ -227,8 +227,8 @@ namespace EAGetMail
 			{
 				if (cValid++ % 8 == 0)
 				{
-					curInPos = ptrDAT.ReadChar();
-					ptrDAT = MailBuffer.ByPassCur(ptrDAT);
+					curInPos = ptrDAT.Current;
+					ptrDAT = MailBuffer.Next(ptrDAT);
 				}
 				else
 				{
@@ -239,10 +239,10 @@ namespace EAGetMail
 				{
 					int b1, b2;
 					int dwIndex, offset, len;
-					b1 = ptrDAT.ReadChar();
-					ptrDAT = MailBuffer.ByPassCur(ptrDAT);
-					b2 = ptrDAT.ReadChar();
-					ptrDAT = MailBuffer.ByPassCur(ptrDAT);
+					b1 = ptrDAT.Current;
+					ptrDAT = MailBuffer.Next(ptrDAT);
+					b2 = ptrDAT.Current;
+					ptrDAT = MailBuffer.Next(ptrDAT);
 
 					dwIndex = 0;
 
@@ -267,8 +267,8 @@ namespace EAGetMail
 				}
 				else
 				{
-					pBuf[i++] = ptrDAT.ReadChar();
-					ptrDAT = MailBuffer.ByPassCur(ptrDAT);
+					pBuf[i++] = ptrDAT.Current;
+					ptrDAT = MailBuffer.Next(ptrDAT);
 
 				}
 			}
@@ -300,7 +300,7 @@ namespace EAGetMail
 				-- CRC(4 bytes)
 			*/
 
-			if (ptrDAT.m_iLeftLen < 16)
+			if (ptrDAT.Length < 16)
 			{
 				return;
 			}
@@ -1099,12 +1099,12 @@ namespace EAGetMail
 							cblen = (cblen + 3) & ~3;
 
 							// skip the data
-							if (ptrDAT.m_iLeftLen < cblen)
+							if (ptrDAT.Length < cblen)
 							{
 								throw new Exception("Failed to parse MAPIPROPS data.");
 							}
 
-							ptrDAT = MailBuffer.ByPass(ptrDAT, cblen);
+							ptrDAT = MailBuffer.Advance(ptrDAT, cblen);
 						}
 					}
 					else
@@ -1134,39 +1134,39 @@ namespace EAGetMail
 				switch (propType)
 				{
 					case MAPI_SHORT:
-						if (ptrDAT.m_iLeftLen < 4)
+						if (ptrDAT.Length < 4)
 						{
 							throw new Exception("Failed to parse MAPIPROPS data.");
 						}
-						ptrDAT = MailBuffer.ByPass(ptrDAT, 4);
+						ptrDAT = MailBuffer.Advance(ptrDAT, 4);
 						break;
 					case MAPI_INT:
 					case MAPI_FLOAT:
 					case MAPI_ERROR:
 					case MAPI_BOOLEAN:
-						if (ptrDAT.m_iLeftLen < 4)
+						if (ptrDAT.Length < 4)
 						{
 							throw new Exception("Failed to parse MAPIPROPS data.");
 						}
-						ptrDAT = MailBuffer.ByPass(ptrDAT, 4);
+						ptrDAT = MailBuffer.Advance(ptrDAT, 4);
 						break;
 					case MAPI_DOUBLE:
 					case MAPI_CURRENCY:
 					case MAPI_APPTIME:
 					case MAPI_LONG:
 					case MAPI_SYSTIME:
-						if (ptrDAT.m_iLeftLen < 8)
+						if (ptrDAT.Length < 8)
 						{
 							throw new Exception("Failed to parse MAPIPROPS data.");
 						}
-						ptrDAT = MailBuffer.ByPass(ptrDAT, 8);
+						ptrDAT = MailBuffer.Advance(ptrDAT, 8);
 						break;
 					case MAPI_CLSID:
-						if (ptrDAT.m_iLeftLen < Marshal.SizeOf(typeof(Guid)))
+						if (ptrDAT.Length < Marshal.SizeOf(typeof(Guid)))
 						{
 							throw new Exception("Failed to parse MAPIPROPS data.");
 						}
-						ptrDAT = MailBuffer.ByPass(ptrDAT, Marshal.SizeOf(typeof(Guid)));
+						ptrDAT = MailBuffer.Advance(ptrDAT, Marshal.SizeOf(typeof(Guid)));
 						break;
 					case MAPI_UNSPECIFIED:
 					case MAPI_OBJECT:
@@ -1195,12 +1195,12 @@ namespace EAGetMail
 							cblen = (cblen + 3) & ~3;
 
 							// skip the data
-							if (ptrDAT.m_iLeftLen < cblen)
+							if (ptrDAT.Length < cblen)
 							{
 								throw new Exception("Failed to parse MAPIPROPS data.");
 							}
 
-							ptrDAT = MailBuffer.ByPass(ptrDAT, cblen);
+							ptrDAT = MailBuffer.Advance(ptrDAT, cblen);
 						}
 						break;
 					default:
@@ -1280,12 +1280,12 @@ namespace EAGetMail
 							cblen = (cblen + 3) & ~3;
 
 							// skip the data
-							if (ptrDAT.m_iLeftLen < cblen)
+							if (ptrDAT.Length < cblen)
 							{
 								throw new Exception("Failed to parse MAPIPROPS data.");
 							}
 
-							ptrDAT = MailBuffer.ByPass(ptrDAT, cblen);
+							ptrDAT = MailBuffer.Advance(ptrDAT, cblen);
 
 						}
 					}
@@ -1303,42 +1303,42 @@ namespace EAGetMail
 				switch (attPropTypeValue)
 				{
 					case MAPI_SHORT:
-						if (ptrDAT.m_iLeftLen < 4)
+						if (ptrDAT.Length < 4)
 						{
 							throw new Exception("Failed to parse MAPIPROPS data.");
 						}
-						ptrDAT = MailBuffer.ByPass(ptrDAT, 4);
+						ptrDAT = MailBuffer.Advance(ptrDAT, 4);
 						break;
 					case MAPI_INT:
 					case MAPI_FLOAT:
 					case MAPI_ERROR:
 					case MAPI_BOOLEAN:
-						if (ptrDAT.m_iLeftLen < 4)
+						if (ptrDAT.Length < 4)
 						{
 							throw new Exception("Failed to parse MAPIPROPS data.");
 						}
-						ptrDAT = MailBuffer.ByPass(ptrDAT, 4);
+						ptrDAT = MailBuffer.Advance(ptrDAT, 4);
 						break;
 					case MAPI_DOUBLE:
 					case MAPI_CURRENCY:
 					case MAPI_APPTIME:
 					case MAPI_LONG:
 					case MAPI_SYSTIME:
-						if (ptrDAT.m_iLeftLen < 8)
+						if (ptrDAT.Length < 8)
 						{
 							throw new Exception("Failed to parse MAPIPROPS data.");
 						}
-						ptrDAT = MailBuffer.ByPass(ptrDAT, 8);
+						ptrDAT = MailBuffer.Advance(ptrDAT, 8);
 						break;
 
 					case MAPI_CLSID:
 
-						if (ptrDAT.m_iLeftLen < Marshal.SizeOf(typeof(Guid)))
+						if (ptrDAT.Length < Marshal.SizeOf(typeof(Guid)))
 						{
 							throw new Exception("Failed to parse MAPIPROPS data.");
 						}
 
-						ptrDAT = MailBuffer.ByPass(ptrDAT, Marshal.SizeOf(typeof(Guid)));
+						ptrDAT = MailBuffer.Advance(ptrDAT, Marshal.SizeOf(typeof(Guid)));
 						break;
 
 					case MAPI_UNSPECIFIED:
@@ -1369,7 +1369,7 @@ namespace EAGetMail
 
 							if (PROP_ID_RTF_COMPRESSED == attPropID)
 							{
-								if (ptrDAT.m_iLeftLen < cblen2)
+								if (ptrDAT.Length < cblen2)
 								{
 									throw new Exception("Failed to parse MAPIPROPS data.");
 								}
@@ -1382,7 +1382,7 @@ namespace EAGetMail
 							}
 							else if (PROP_ID_BODY_HTML == attPropID)
 							{
-								if (ptrDAT.m_iLeftLen < cblen2)
+								if (ptrDAT.Length < cblen2)
 								{
 									throw new Exception("Failed to parse MAPIPROPS data.");
 								}
@@ -1399,11 +1399,11 @@ namespace EAGetMail
 								// skip the tail \0
 								MailBuffer pTbyBuffer = ptrDAT.Copy();
 
-								pTbyBuffer = MailBuffer.ByPass(pTbyBuffer, cblen2 - 1);
+								pTbyBuffer = MailBuffer.Advance(pTbyBuffer, cblen2 - 1);
 
-								for (; MailBuffer.IsGreaterThan(pTbyBuffer, ptrDAT); pTbyBuffer = MailBuffer.StepBack(pTbyBuffer))
+								for (; MailBuffer.IsGreaterThan(pTbyBuffer, ptrDAT); pTbyBuffer = MailBuffer.Previous(pTbyBuffer))
 								{
-									if (pTbyBuffer.ReadChar() != 0)
+									if (pTbyBuffer.Current != 0)
 									{
 										break;
 									}
@@ -1466,12 +1466,12 @@ namespace EAGetMail
 								m_expectedContentType = m_expectedContentType.ToLower();
 							}
 
-							if (ptrDAT.m_iLeftLen < cblen2)
+							if (ptrDAT.Length < cblen2)
 							{
 								throw new Exception("Failed to parse MAPIPROPS data.");
 							}
 
-							ptrDAT = MailBuffer.ByPass(ptrDAT, cblen2);
+							ptrDAT = MailBuffer.Advance(ptrDAT, cblen2);
 						}
 						break;
 
@@ -1556,12 +1556,12 @@ namespace EAGetMail
 							cblen = (cblen + 3) & ~3;
 
 							// skip the data
-							if (ptrDAT.m_iLeftLen < cblen)
+							if (ptrDAT.Length < cblen)
 							{
 								throw new Exception("Failed to parse MAPIPROPS data.");
 							}
 
-							ptrDAT = MailBuffer.ByPass(ptrDAT, cblen);
+							ptrDAT = MailBuffer.Advance(ptrDAT, cblen);
 
 						}
 					}
@@ -1579,11 +1579,11 @@ namespace EAGetMail
 				switch (attPropTypeValue)
 				{
 					case MAPI_SHORT:
-						if (ptrDAT.m_iLeftLen < 4)
+						if (ptrDAT.Length < 4)
 						{
 							throw new Exception("Failed to parse MAPIPROPS data.");
 						}
-						ptrDAT = MailBuffer.ByPass(ptrDAT, 4);
+						ptrDAT = MailBuffer.Advance(ptrDAT, 4);
 						break;
 					case MAPI_INT:
 					case MAPI_FLOAT:
@@ -1599,32 +1599,32 @@ namespace EAGetMail
 							break;
 						}
 
-						if (ptrDAT.m_iLeftLen < 4)
+						if (ptrDAT.Length < 4)
 						{
 							throw new Exception("Failed to parse MAPIPROPS data.");
 						}
-						ptrDAT = MailBuffer.ByPass(ptrDAT, 4);
+						ptrDAT = MailBuffer.Advance(ptrDAT, 4);
 						break;
 					case MAPI_DOUBLE:
 					case MAPI_CURRENCY:
 					case MAPI_APPTIME:
 					case MAPI_LONG:
 					case MAPI_SYSTIME:
-						if (ptrDAT.m_iLeftLen < 8)
+						if (ptrDAT.Length < 8)
 						{
 							throw new Exception("Failed to parse MAPIPROPS data.");
 						}
-						ptrDAT = MailBuffer.ByPass(ptrDAT, 8);
+						ptrDAT = MailBuffer.Advance(ptrDAT, 8);
 						break;
 
 					case MAPI_CLSID:
 
-						if (ptrDAT.m_iLeftLen < Marshal.SizeOf(typeof(Guid)))
+						if (ptrDAT.Length < Marshal.SizeOf(typeof(Guid)))
 						{
 							throw new Exception("Failed to parse MAPIPROPS data.");
 						}
 
-						ptrDAT = MailBuffer.ByPass(ptrDAT, Marshal.SizeOf(typeof(Guid)));
+						ptrDAT = MailBuffer.Advance(ptrDAT, Marshal.SizeOf(typeof(Guid)));
 						break;
 
 					case MAPI_UNSPECIFIED:
@@ -1707,12 +1707,12 @@ namespace EAGetMail
 								else att.m_tag = RemoveNullChar(m_encoding.GetString(cb3, 0, cb3.Length));
 							}
 
-							if (ptrDAT.m_iLeftLen < cblen2)
+							if (ptrDAT.Length < cblen2)
 							{
 								throw new Exception("Failed to parse MAPIPROPS data.");
 							}
 
-							ptrDAT = MailBuffer.ByPass(ptrDAT, cblen2);
+							ptrDAT = MailBuffer.Advance(ptrDAT, cblen2);
 						}
 
 						break;
@@ -1756,7 +1756,7 @@ namespace EAGetMail
 				byte[] bc = new byte[4];
 				int ib = 0;
 
-				for (; ptrbyte.m_iLeftLen >= sizeof(int); ptrbyte = MailBuffer.ByPass(ptrbyte, sizeof(int)))
+				for (; ptrbyte.Length >= sizeof(int); ptrbyte = MailBuffer.Advance(ptrbyte, sizeof(int)))
 				{
 					System.Buffer.BlockCopy(
 						ptrbyte.Buffer,
@@ -1874,7 +1874,7 @@ namespace EAGetMail
 			{
 				case attMAPIPROPS:
 					{
-						if (this.m_DATA.m_iLeftLen < iReadLen)
+						if (this.m_DATA.Length < iReadLen)
 						{
 							throw new Exception("Failed to parse TNEF data.");
 						}
@@ -1891,26 +1891,26 @@ namespace EAGetMail
 
 						ParseMeetingRequest((MailBuffer)buffer);
 
-						this.m_DATA = MailBuffer.ByPass(this.m_DATA, iReadLen);
+						this.m_DATA = MailBuffer.Advance(this.m_DATA, iReadLen);
 						break;
 					}
 				default:
-					if (this.m_DATA.m_iLeftLen < iReadLen)
+					if (this.m_DATA.Length < iReadLen)
 					{
 						throw new Exception("Failed to parse TNEF data.");
 					}
 
-					this.m_DATA = MailBuffer.ByPass(this.m_DATA, iReadLen);
+					this.m_DATA = MailBuffer.Advance(this.m_DATA, iReadLen);
 					break;
 			}
 
-			if (this.m_DATA.m_iLeftLen < 2)
+			if (this.m_DATA.Length < 2)
 			{
 				throw new Exception("Failed to parse TNEF data.");
 			}
 
 			// Skip Check sum now			
-			this.m_DATA = MailBuffer.ByPass(this.m_DATA, 2);
+			this.m_DATA = MailBuffer.Advance(this.m_DATA, 2);
 
 			return null;
 		}
@@ -1943,7 +1943,7 @@ namespace EAGetMail
 			{
 				case attOEMCODEPAGE:
 					{
-						if (this.m_DATA.m_iLeftLen < iReadLen)
+						if (this.m_DATA.Length < iReadLen)
 						{
 							throw new Exception("Failed to parse TNEF data.");
 						}
@@ -1968,29 +1968,29 @@ namespace EAGetMail
 							m_encoding = Encoding.Default;
 						}
 
-						this.m_DATA = MailBuffer.ByPass(this.m_DATA, iReadLen);
+						this.m_DATA = MailBuffer.Advance(this.m_DATA, iReadLen);
 
 					}
 					break;
 				case attBODY:
-					if (this.m_DATA.m_iLeftLen < iReadLen)
+					if (this.m_DATA.Length < iReadLen)
 					{
 						throw new Exception("Failed to parse TNEF data.");
 					}
 
-					this.m_DATA = MailBuffer.ByPass(this.m_DATA, iReadLen);
+					this.m_DATA = MailBuffer.Advance(this.m_DATA, iReadLen);
 					break;
 				case attMSGCLASS:
-					if (this.m_DATA.m_iLeftLen < iReadLen)
+					if (this.m_DATA.Length < iReadLen)
 					{
 						throw new Exception("Failed to parse TNEF data.");
 					}
 
-					this.m_DATA = MailBuffer.ByPass(this.m_DATA, iReadLen);
+					this.m_DATA = MailBuffer.Advance(this.m_DATA, iReadLen);
 					break;
 				case attMAPIPROPS:
 
-					if (this.m_DATA.m_iLeftLen < iReadLen)
+					if (this.m_DATA.Length < iReadLen)
 					{
 						throw new Exception("Failed to parse TNEF data.");
 					}
@@ -2010,27 +2010,27 @@ namespace EAGetMail
 						ParseTNEFMAPIProps(buffer);
 					}
 
-					this.m_DATA = MailBuffer.ByPass(this.m_DATA, iReadLen);
+					this.m_DATA = MailBuffer.Advance(this.m_DATA, iReadLen);
 					break;
 				default:
 					{
-						if (this.m_DATA.m_iLeftLen < iReadLen)
+						if (this.m_DATA.Length < iReadLen)
 						{
 							throw new Exception("Failed to parse TNEF data.");
 						}
 
-						this.m_DATA = MailBuffer.ByPass(this.m_DATA, iReadLen);
+						this.m_DATA = MailBuffer.Advance(this.m_DATA, iReadLen);
 
 						break;
 					}
 			}
 
-			if (this.m_DATA.m_iLeftLen < 2)
+			if (this.m_DATA.Length < 2)
 			{
 				throw new Exception("Failed to parse TNEF data.");
 			}
 
-			this.m_DATA = MailBuffer.ByPass(this.m_DATA, 2);
+			this.m_DATA = MailBuffer.Advance(this.m_DATA, 2);
 			return null;
 		}
 
@@ -2062,7 +2062,7 @@ namespace EAGetMail
 
 						iLen = ParseMAPIInt(cbvalue);
 
-						if (this.m_DATA.m_iLeftLen < iLen)
+						if (this.m_DATA.Length < iLen)
 						{
 							throw new Exception("Failed to parse TNEF data.");
 						}
@@ -2088,8 +2088,8 @@ namespace EAGetMail
 							m_cAttachment.m_noheader = true;
 						}
 
-						this.m_DATA = MailBuffer.ByPass(this.m_DATA, iLen);
-						this.m_DATA = MailBuffer.ByPass(this.m_DATA, 2);
+						this.m_DATA = MailBuffer.Advance(this.m_DATA, iLen);
+						this.m_DATA = MailBuffer.Advance(this.m_DATA, 2);
 					}
 					break;
 
@@ -2101,7 +2101,7 @@ namespace EAGetMail
 
 					iLen = ParseMAPIInt(cbvalue);
 
-					if (this.m_DATA.m_iLeftLen < iLen)
+					if (this.m_DATA.Length < iLen)
 					{
 						throw new Exception("Failed to parse TNEF data.");
 					}
@@ -2109,8 +2109,8 @@ namespace EAGetMail
 					m_cAttachment = new Attachment();
 					m_cAttachment.m_noheader = true;
 
-					this.m_DATA = MailBuffer.ByPass(this.m_DATA, iLen);
-					this.m_DATA = MailBuffer.ByPass(this.m_DATA, 2);
+					this.m_DATA = MailBuffer.Advance(this.m_DATA, iLen);
+					this.m_DATA = MailBuffer.Advance(this.m_DATA, 2);
 					break;
 
 				case attATTACHDATA:
@@ -2121,7 +2121,7 @@ namespace EAGetMail
 
 					iLen = ParseMAPIInt(cbvalue);
 
-					if (this.m_DATA.m_iLeftLen < iLen)
+					if (this.m_DATA.Length < iLen)
 					{
 						throw new Exception("Failed to parse TNEF data.");
 					}
@@ -2143,8 +2143,8 @@ namespace EAGetMail
 						m_cAttachment.m_len = m_cAttachment.m_data.Length;
 					}
 
-					this.m_DATA = MailBuffer.ByPass(this.m_DATA, iLen);
-					this.m_DATA = MailBuffer.ByPass(this.m_DATA, 2);
+					this.m_DATA = MailBuffer.Advance(this.m_DATA, iLen);
+					this.m_DATA = MailBuffer.Advance(this.m_DATA, 2);
 					break;
 
 				case attATTACHMENT:
@@ -2155,7 +2155,7 @@ namespace EAGetMail
 
 					iLen = ParseMAPIInt(cbvalue);
 
-					if (this.m_DATA.m_iLeftLen < iLen)
+					if (this.m_DATA.Length < iLen)
 					{
 						throw new Exception("Failed to parse TNEF data.");
 					}
@@ -2187,12 +2187,12 @@ namespace EAGetMail
 						m_cAttachment = null;
 					}
 
-					this.m_DATA = MailBuffer.ByPass(this.m_DATA, iLen);
-					this.m_DATA = MailBuffer.ByPass(this.m_DATA, 2);
+					this.m_DATA = MailBuffer.Advance(this.m_DATA, iLen);
+					this.m_DATA = MailBuffer.Advance(this.m_DATA, 2);
 					break;
 
 				default:
-					this.m_DATA = MailBuffer.ByPass(this.m_DATA, -4);
+					this.m_DATA = MailBuffer.Advance(this.m_DATA, -4);
 					ParseMessageLevel();
 					break;
 			}
@@ -2227,16 +2227,16 @@ namespace EAGetMail
 
 					iLen = ParseMAPIInt(cbvalue);
 
-					if (this.m_DATA.m_iLeftLen < iLen)
+					if (this.m_DATA.Length < iLen)
 					{
 						throw new Exception("Failed to parse TNEF data.");
 					}
 
-					this.m_DATA = MailBuffer.ByPass(this.m_DATA, iLen);
-					this.m_DATA = MailBuffer.ByPass(this.m_DATA, 2);
+					this.m_DATA = MailBuffer.Advance(this.m_DATA, iLen);
+					this.m_DATA = MailBuffer.Advance(this.m_DATA, 2);
 					break;
 				default:
-					this.m_DATA = MailBuffer.ByPass(this.m_DATA, -4);
+					this.m_DATA = MailBuffer.Advance(this.m_DATA, -4);
 					ParseCalendarMessageLevel();
 					break;
 			}
@@ -2365,7 +2365,7 @@ namespace EAGetMail
 		private bool TNEF_FindSignature()
 		{
 			byte[] tnef_signature = new byte[4];
-			while (this.m_DATA.m_iLeftLen >= 4)
+			while (this.m_DATA.Length >= 4)
 			{
 				System.Buffer.BlockCopy(
 						this.m_DATA.Buffer,
@@ -2379,11 +2379,11 @@ namespace EAGetMail
 
 				if (TNEF_SIGNATURE == val)
 				{
-					this.m_DATA = MailBuffer.ByPass(this.m_DATA, 4);
+					this.m_DATA = MailBuffer.Advance(this.m_DATA, 4);
 					return true;
 				}
 
-				this.m_DATA = MailBuffer.ByPass(this.m_DATA, 4);
+				this.m_DATA = MailBuffer.Advance(this.m_DATA, 4);
 			}
 			return false;
 		}
