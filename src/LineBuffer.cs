@@ -11,63 +11,63 @@ namespace EAGetMail
         private StringBuilder m_text = new StringBuilder();
 
         /// <summary>Index of the first value, or -1.</summary>
-        public int rr(char value)
+        public int IndexOf(char value)
         {
             return m_text.ToString().IndexOf(value);
         }
 
         /// <summary>Index of the last value, or -1.</summary>
-        public int rs(char value)
+        public int LastIndexOf(char value)
         {
             return m_text.ToString().LastIndexOf(value);
         }
 
         /// <summary>Length of the text.</summary>
-        public int rt()
+        public int Length
         {
-            return m_text.Length;
+            get { return m_text.Length; }
         }
 
         /// <summary>Clears the text.</summary>
-        public void ru()
+        public void Clear()
         {
             m_text.Length = 0;
         }
 
         /// <summary>Removes count chars from start.</summary>
-        public void ru(int start, int count)
+        public void Remove(int start, int count)
         {
             m_text.Remove(start, count);
         }
 
         /// <summary>Inserts text at start.</summary>
-        public void rv(int start, string text)
+        public void Insert(int start, string text)
         {
             m_text.Insert(start, text);
         }
 
         /// <summary>Reserves room for capacity chars.</summary>
-        public void rw(int capacity)
+        public void EnsureCapacity(int capacity)
         {
             m_text.EnsureCapacity(capacity);
         }
 
         /// <summary>A new buffer with the part of length chars from start.</summary>
-        public LineBuffer rx(int start, int length)
+        public LineBuffer Part(int start, int length)
         {
             LineBuffer part = new LineBuffer();
-            part.rz(ry(start, length));
+            part.Append(Substring(start, length));
             return part;
         }
 
         /// <summary>The text from start to the end.</summary>
-        public string ry(int start)
+        public string Substring(int start)
         {
-            return ry(start, m_text.Length - start);
+            return Substring(start, m_text.Length - start);
         }
 
         /// <summary>The text of length chars from start, cut at the end.</summary>
-        public string ry(int start, int length)
+        public string Substring(int start, int length)
         {
             if (start >= m_text.Length || length <= 0)
             {
@@ -76,25 +76,20 @@ namespace EAGetMail
             return m_text.ToString(start, Math.Min(length, m_text.Length - start));
         }
 
-        public void rz(string text)
+        public void Append(string text)
         {
             m_text.Append(text);
         }
 
-        public void rz(byte value)
+        public void Append(byte value)
         {
             m_text.Append((char)value);
         }
 
         /// <summary>The char at index.</summary>
-        public char sa(int index)
+        public char this[int index]
         {
-            return m_text[index];
-        }
-
-        public char sb(int index)
-        {
-            return sa(index);
+            get { return m_text[index]; }
         }
     }
 }

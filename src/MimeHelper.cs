@@ -1415,46 +1415,46 @@ namespace EAGetMail
         private static bool AdjustLineEnd(ref LineBuffer line, int lineLength, ref int consumed, bool lastArea)
         {
 
-            if (line.rt() == 0)
+            if (line.Length == 0)
             {
                 consumed = 0;
                 return true;
             }
 
-            char lastChar = line.sa(line.rt() - 1);
+            char lastChar = line[line.Length - 1];
             if (lastChar == ' ' || lastChar == '.' || lastChar == '\t')
             {
                 if (lastArea == false)
                 {
-                    if (line.rt() <= (lineLength - 2))
+                    if (line.Length <= (lineLength - 2))
                     {
                         string encodedChar;
                         byte charCode = Convert.ToByte(lastChar);
                         encodedChar = String.Format("={0}", charCode.ToString("X2")); //'='
 
-                        consumed = line.rt();
-                        line = line.rx(0, line.rt() - 1);
-                        line.rz(encodedChar); // has 3 bytes
+                        consumed = line.Length;
+                        line = line.Part(0, line.Length - 1);
+                        line.Append(encodedChar); // has 3 bytes
 
                         return true;
                     }
                     else
                     {
                         // no room left at the line end, drop the last char
-                        line = line.rx(0, line.rt() - 1);
+                        line = line.Part(0, line.Length - 1);
                         return false;
                     }
                 }
                 else
                 {
-                    if (line.rt() <= lineLength - 1)
+                    if (line.Length <= lineLength - 1)
                     {
-                        consumed = line.rt();
+                        consumed = line.Length;
                         return true;
                     }
                     else
                     {
-                        line = line.rx(0, line.rt() - 1);
+                        line = line.Part(0, line.Length - 1);
                         return false;
                     }
 
@@ -1464,17 +1464,17 @@ namespace EAGetMail
             if (lastChar == '=')
             {
                 // a lone '=' at the line end cannot be split, drop it
-                line = line.rx(0, line.rt() - 1);
+                line = line.Part(0, line.Length - 1);
                 return false;
             }
             else
             {
-                if (line.rt() > 1)
+                if (line.Length > 1)
                 {
-                    lastChar = line.sa(line.rt() - 2);
+                    lastChar = line[line.Length - 2];
                     if (lastChar == '=')
                     {
-                        line = line.rx(0, line.rt() - 2);
+                        line = line.Part(0, line.Length - 2);
                         return false;
                     }
                 }
@@ -1482,20 +1482,20 @@ namespace EAGetMail
 
             if (lastArea == true)
             {
-                if (line.rt() <= lineLength - 1)
+                if (line.Length <= lineLength - 1)
                 {
-                    consumed = line.rt();
+                    consumed = line.Length;
                     return true;
                 }
                 else
                 {
-                    line = line.rx(0, line.rt() - 1);
+                    line = line.Part(0, line.Length - 1);
                     return false;
                 }
 
             }
 
-            consumed = line.rt();
+            consumed = line.Length;
             return true;
         }
         public static bool ParseHeaderValue(MailBuffer source, ref string value)
@@ -1729,7 +1729,7 @@ namespace EAGetMail
             int index = 0;
 
             LineBuffer encoded = new LineBuffer();
-            encoded.rw(dataLength * 3);
+            encoded.EnsureCapacity(dataLength * 3);
 
             for (; index < dataLength; index++)
             {
@@ -1743,7 +1743,7 @@ namespace EAGetMail
                 {
                     escaped = String.Format("={0}", value.ToString("X2"));
 
-                    encoded.rz(escaped);
+                    encoded.Append(escaped);
                 }
                 else
                 {
@@ -1753,57 +1753,57 @@ namespace EAGetMail
                         {
                             if (data[index + 1] == 46)
                             {
-                                encoded.rz(data[index]);
+                                encoded.Append(data[index]);
                                 index++;
                                 escaped = String.Format("={0}", data[index].ToString("X2"));
-                                encoded.rz(escaped);
+                                encoded.Append(escaped);
                                 continue;
                             }
                             else
                             {
-                                encoded.rz(data[index]);
+                                encoded.Append(data[index]);
                                 continue;
                             }
                         }
                     }
 
-                    encoded.rz(data[index]);
+                    encoded.Append(data[index]);
 
                 }
 
             }
             LineBuffer line = new LineBuffer();
             LineBuffer output = new LineBuffer();
-            line.rw(lineLength + breaker.Length + 1);
-            int remaining = encoded.rt();
+            line.EnsureCapacity(lineLength + breaker.Length + 1);
+            int remaining = encoded.Length;
             int position = 0;
             int available = remaining;
             int breakerLength = breaker.Length;
             while (remaining > 0)
             {
-                line.ru();
+                line.Clear();
 
-                available = encoded.rt() - position;
+                available = encoded.Length - position;
                 int chunkLength = remaining >= lineLength + breakerLength ? (lineLength + breakerLength) : available;
 
-                if (encoded.sb(position) == '.')
+                if (encoded[position] == '.')
                 {
-                    encoded.ru(position, 1);
-                    encoded.rv(position, "=2E");
+                    encoded.Remove(position, 1);
+                    encoded.Insert(position, "=2E");
                     remaining += 2;
                     continue;
                 }
 
-                line.rz(encoded.ry(position, chunkLength));
-                if (line.rt() < lineLength + breakerLength)
+                line.Append(encoded.Substring(position, chunkLength));
+                if (line.Length < lineLength + breakerLength)
                 {
-                    output.rz(encoded.ry(position));
-                    line.ru();
+                    output.Append(encoded.Substring(position));
+                    line.Clear();
                 }
 
-                if (line.rt() == 0)
+                if (line.Length == 0)
                 {
-                    output.rz(breaker);
+                    output.Append(breaker);
                     break;
                 }
                 else
@@ -1811,16 +1811,16 @@ namespace EAGetMail
                     bool keepTrying = true;
                     do
                     {
-                        int crIndex = line.rr('\r');
+                        int crIndex = line.IndexOf('\r');
                         if (crIndex == -1)
                         {
                             // can not find \r
-                            if (line.rt() == lineLength + breakerLength)
+                            if (line.Length == lineLength + breakerLength)
                             {
                                 //shrink the length of string to match the remaining space of buffer
-                                line = line.rx(0, (line.rt() - breakerLength));
+                                line = line.Part(0, (line.Length - breakerLength));
                             }
-                            int spaceIndex = line.rs(' ');
+                            int spaceIndex = line.LastIndexOf(' ');
 
                             if (spaceIndex == -1)
                             {
@@ -1831,9 +1831,9 @@ namespace EAGetMail
                                     continue;
                                 }
 
-                                output.rz(line.ry(0));
-                                output.rz("=");    // soft line break
-                                output.rz(breaker);
+                                output.Append(line.Substring(0));
+                                output.Append("=");    // soft line break
+                                output.Append(breaker);
 
                                 remaining -= chunkLength;
                                 position += chunkLength;
@@ -1842,19 +1842,19 @@ namespace EAGetMail
                             else
                             {
                                 // case 2, find the last ' ' in front of break border
-                                line = line.rx(0, spaceIndex + 1);
-                                if (line.rt() >= lineLength)
+                                line = line.Part(0, spaceIndex + 1);
+                                if (line.Length >= lineLength)
                                 {
-                                    line = line.rx(0, line.rt() - 1);
+                                    line = line.Part(0, line.Length - 1);
                                     continue;
                                 }
 
-                                output.rz(line.ry(0));
-                                output.rz("=");    // soft line break
-                                output.rz(breaker);
+                                output.Append(line.Substring(0));
+                                output.Append("=");    // soft line break
+                                output.Append(breaker);
 
-                                remaining -= line.rt();
-                                position += line.rt();
+                                remaining -= line.Length;
+                                position += line.Length;
 
                                 break;
                             }
@@ -1862,7 +1862,7 @@ namespace EAGetMail
                         else if (crIndex == 0)
                         {
                             //case 3, the \r at buffer start, folding directly
-                            output.rz(breaker);
+                            output.Append(breaker);
                             remaining -= breaker.Length;
                             position += breaker.Length;
                             break;
@@ -1870,13 +1870,13 @@ namespace EAGetMail
                         else
                         {
                             // case 4, find \r in middle of buffer
-                            line = line.rx(0, crIndex);
+                            line = line.Part(0, crIndex);
 
                             if (AdjustLineEnd(ref line, lineLength, ref chunkLength, false))
                             {
 
-                                output.rz(line.ry(0));
-                                output.rz(breaker);
+                                output.Append(line.Substring(0));
+                                output.Append(breaker);
                                 remaining -= chunkLength + breaker.Length;
                                 position += chunkLength + breaker.Length;
                                 break;
@@ -1888,10 +1888,10 @@ namespace EAGetMail
                 }
 
             }
-            line.ru();
-            encoded.ru();
+            line.Clear();
+            encoded.Clear();
 
-            return output.ry(0);
+            return output.Substring(0);
         }
         public static string GetDefaultCharsetName()
         {
