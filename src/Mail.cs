@@ -162,7 +162,7 @@ namespace EAGetMail
         #endregion
 
         #region UU2Mime
-        private bool m_bUu(Exception e, bool reserved)
+        private bool ConvertUuToMime(Exception e, bool reserved)
         {
             MailBuffer buffer = (MailBuffer)m_data;
             MailBuffer bodystart = buffer.FindStartOfBody();
@@ -1257,7 +1257,7 @@ namespace EAGetMail
             report.m_originalRecipient = MailAddressFromBodyText(this.TextBody);
 
             //Get Report detail
-            Attachment localatt = null;
+            Attachment statusPart = null;
             int n;
             int cnt = att.Length;
             for(n = 0; n < cnt; n++)
@@ -1268,14 +1268,14 @@ namespace EAGetMail
                     ||String.Compare(ContentType, 0, "message/disposition-notification", 0,
                              "message/disposition-notification".Length, true) == 0)
                 {
-                    localatt = att[n];
+                    statusPart = att[n];
                     break;
                 }
             }
-            if(localatt!=null)
+            if(statusPart!=null)
             {
-                byte[] statatt = localatt.Content;
-                string tmpStr = System.Text.Encoding.Default.GetString(statatt, 0, statatt.Length);
+                byte[] statusContent = statusPart.Content;
+                string tmpStr = System.Text.Encoding.Default.GetString(statusContent, 0, statusContent.Length);
                 report.m_messageId = GetHeader("Original-Message-ID", tmpStr);
                 if(report.m_messageId.Length == 0)
                     report.m_messageId = report.m_originalHeaders.GetValueOfKey("Message-ID");
@@ -1724,7 +1724,7 @@ namespace EAGetMail
         #region Private Nested Variable, Method
         private HeaderCollection getOriginalHeaderCollection(byte[] bytemsg, int headerStart)
         {
-            HeaderCollection ht = new HeaderCollection();
+            HeaderCollection headers = new HeaderCollection();
             MailBuffer curbuffer = (MailBuffer)bytemsg;
             curbuffer = MailBuffer.Advance(curbuffer, headerStart);
 		
@@ -1769,7 +1769,7 @@ namespace EAGetMail
                     if(nPos != -1 && nPos != 0)
                     {
                         HeaderItem curpair = new HeaderItem(header);
-                        ht.Add(curpair);
+                        headers.Add(curpair);
                     }
                 }
                 startOfHeader = endOfHeader;
@@ -1783,11 +1783,11 @@ namespace EAGetMail
                     if(nPos != -1 && nPos != 0)
                     {
                         HeaderItem curpair = new HeaderItem(header);
-                        ht.Add(curpair);
+                        headers.Add(curpair);
                     }
                 }
             }
-            return ht;
+            return headers;
         }
 
         private static string removeScriptStyleObject(string html)
@@ -1840,7 +1840,7 @@ namespace EAGetMail
             }
 
             //An email without MIME headers may be an uuencoded email.
-            if(m_headerCollection.GetValueOfKey("MIME-Version").Trim().Length == 0 && m_bUu(null, false))
+            if(m_headerCollection.GetValueOfKey("MIME-Version").Trim().Length == 0 && ConvertUuToMime(null, false))
             {
                 //the email has been converted, parse the headers again.
                 m_isBasicParsed = false;
@@ -1875,14 +1875,14 @@ namespace EAGetMail
                 m_htmlPart = m_htmlPart.Replace("<","&lt;");
                 m_htmlPart = m_htmlPart.Replace("\n","\n<br>");
             }
-            MimePartList localal = new MimePartList();
-            collectLeafParts(localal, m_mailBody);
+            MimePartList leafParts = new MimePartList();
+            collectLeafParts(leafParts, m_mailBody);
 
-            int count = localal.Count;
+            int count = leafParts.Count;
             int n;
             for(n = 0;n < count;n++)
             {
-                MimePart curobj = localal[n] as MimePart;
+                MimePart curobj = leafParts[n] as MimePart;
 
                 Attachment newatt = new Attachment();
 
@@ -1895,7 +1895,7 @@ namespace EAGetMail
                 newatt.m_index = n;
                 m_attachments.Add(newatt);
             }
-            m_mailBody = localal;
+            m_mailBody = leafParts;
         }
 
         private void loadBasic(System.Exception e1, System.Exception e2, System.Exception e3)
@@ -1958,19 +1958,19 @@ namespace EAGetMail
             int n;
             for(n = 0; n < count; n++)
             {
-                MimePart ejj = emailArray[n] as MimePart;
+                MimePart part = emailArray[n] as MimePart;
                 MailBuffer curstr = (MailBuffer)m_data;
-                curstr = MailBuffer.Advance(curstr, ejj.m_startIndex);
+                curstr = MailBuffer.Advance(curstr, part.m_startIndex);
                 if(!isAttachment(curstr))
                 {
                     if(m_hasHtmlBody)
                         break;
-                    string tmp = ejj.Headers.GetValueOfKey("Content-Type").TrimStart(new char[0]);
+                    string tmp = part.Headers.GetValueOfKey("Content-Type").TrimStart(new char[0]);
                     if(n == 0 && String.Compare(tmp, 0, "multipart", 
                         0, "multipart".Length, true) == 0)
                     {
-                        checkContent(ejj.m_subParts);
-                        if(ejj.m_subParts.Count == 0)
+                        checkContent(part.m_subParts);
+                        if(part.m_subParts.Count == 0)
                             emailArray.RemoveAt(n);
                         break;
                     }
@@ -1988,16 +1988,16 @@ namespace EAGetMail
                     }
                     if(String.Compare(tmp, 0,  "text/htm", 0, "text/htm".Length, true) == 0)
                     {
-                        m_htmlPart = ejj.GetText(m_data);
-                        m_bodyHeaders = (HeaderCollection) ejj.Headers.Copy();
+                        m_htmlPart = part.GetText(m_data);
+                        m_bodyHeaders = (HeaderCollection) part.Headers.Copy();
                         removeHtml = n;
                         m_hasHtmlBody=true;
                         break;
                     }
                     else if(String.Compare(tmp, 0, "htm", 0, "htm".Length, true) == 0)
                     {
-                        m_htmlPart = ejj.GetText(m_data);
-                        m_bodyHeaders = (HeaderCollection) ejj.Headers.Copy();
+                        m_htmlPart = part.GetText(m_data);
+                        m_bodyHeaders = (HeaderCollection) part.Headers.Copy();
                         removeHtml = n;
                         m_hasHtmlBody=true;
                         break;
@@ -2007,24 +2007,24 @@ namespace EAGetMail
                     else if(String.Compare(tmp, 0, "text/plain", 0,
                              "text/plain".Length, true) == 0)
                     {
-                        m_textPart = ejj.GetText(m_data);
-                        m_bodyHeaders = (HeaderCollection) ejj.Headers.Copy();
+                        m_textPart = part.GetText(m_data);
+                        m_bodyHeaders = (HeaderCollection) part.Headers.Copy();
                         isText = true;
                         removeText = n;
                         m_hasTextBody=true;
                     }
                     else if(String.Compare(tmp, "text", true) == 0)
                     {
-                        m_textPart = ejj.GetText(m_data);
-                        m_bodyHeaders = (HeaderCollection) ejj.Headers.Copy();
+                        m_textPart = part.GetText(m_data);
+                        m_bodyHeaders = (HeaderCollection) part.Headers.Copy();
                         isText = true;
                         removeText = n;
                         m_hasTextBody=true;
                     }
                     else if(tmp.Length == 0)
                     {
-                        m_textPart = ejj.GetText(m_data);
-                        m_bodyHeaders = (HeaderCollection) ejj.Headers.Copy();
+                        m_textPart = part.GetText(m_data);
+                        m_bodyHeaders = (HeaderCollection) part.Headers.Copy();
                         isText = true;
                         removeText = n;
                         m_hasTextBody=true;
@@ -2045,21 +2045,21 @@ namespace EAGetMail
 
         bool isAttachment(MailBuffer arg)
         {	
-            string th = "";
+            string fieldValue = "";
             int nIn = 0;
             int endIndex = 0;
 		
             //Content-Disposition
-            if(MimeHelper.FindHeaderField(arg, "Content-Disposition", ref th, ref nIn, ref endIndex)
-                && String.Compare(th, 0, "attachment", 0, "attachment".Length, true) == 0)
+            if(MimeHelper.FindHeaderField(arg, "Content-Disposition", ref fieldValue, ref nIn, ref endIndex)
+                && String.Compare(fieldValue, 0, "attachment", 0, "attachment".Length, true) == 0)
                 return true;
 
             string str = "";
-            if(MimeHelper.FindHeaderField(arg, "Content-Type", ref th, ref nIn, ref endIndex))
+            if(MimeHelper.FindHeaderField(arg, "Content-Type", ref fieldValue, ref nIn, ref endIndex))
             {
-                MimeHelper.ParseHeaderValue((MailBuffer)th, ref str);
+                MimeHelper.ParseHeaderValue((MailBuffer)fieldValue, ref str);
                 //When "name" exist in "Content-Type:" of file part, Attachemnt
-                if(MimeHelper.GetParameterValue((MailBuffer)th, "name", ref th))
+                if(MimeHelper.GetParameterValue((MailBuffer)fieldValue, "name", ref fieldValue))
                     return true;
             }
             if(String.Compare(str, "text/plain", true) == 0)
@@ -2067,10 +2067,10 @@ namespace EAGetMail
             else if(String.Compare(str, "text/html", true) == 0)
                 return false;
 
-            if(MimeHelper.FindHeaderField(arg, "Content-ID", ref th, ref nIn, ref endIndex))
+            if(MimeHelper.FindHeaderField(arg, "Content-ID", ref fieldValue, ref nIn, ref endIndex))
                  return true;
 
-            if(MimeHelper.FindHeaderField(arg, "Content-Location", ref th, ref nIn, ref endIndex))
+            if(MimeHelper.FindHeaderField(arg, "Content-Location", ref fieldValue, ref nIn, ref endIndex))
                 return true;
 
             return false;
@@ -2085,22 +2085,22 @@ namespace EAGetMail
                 return;
             }
 
-            MimePart applyPart = emailArray[0] as MimePart;
+            MimePart firstPart = emailArray[0] as MimePart;
             if(firstPartStart == -1)
-                firstPartStart = applyPart.m_startIndex;
+                firstPartStart = firstPart.m_startIndex;
 		
             MailBuffer curBuffer = (MailBuffer)m_data;
-            curBuffer = MailBuffer.Advance(curBuffer, applyPart.m_startIndex);
+            curBuffer = MailBuffer.Advance(curBuffer, firstPart.m_startIndex);
 
             if(isAttachment(curBuffer))
                 return;
 			
-            string mimeType = applyPart.Headers.GetValueOfKey("Content-Type").TrimStart(new char[0]);
+            string mimeType = firstPart.Headers.GetValueOfKey("Content-Type").TrimStart(new char[0]);
 			
             if(String.Compare(mimeType, 0, "multipart", 0, "multipart".Length, true) == 0 )
             {
-                parseFilePart(applyPart.m_subParts);
-                if(applyPart.m_subParts.Count == 0)
+                parseFilePart(firstPart.m_subParts);
+                if(firstPart.m_subParts.Count == 0)
                     emailArray.RemoveAt(0);
                 return;
             }
@@ -2120,11 +2120,11 @@ namespace EAGetMail
                     {
                         MimePartList pemailArray = new MimePartList();
 				
-                        MimePartList tt = firstFilePart.m_subParts;
-                        int is_i;
-                        for(is_i = 0; is_i < tt.Count; is_i++)
+                        MimePartList subParts = firstFilePart.m_subParts;
+                        int subIndex;
+                        for(subIndex = 0; subIndex < subParts.Count; subIndex++)
                         {
-                            pemailArray.Add(tt[is_i] as MimePart);
+                            pemailArray.Add(subParts[subIndex] as MimePart);
                         }
 			
                         checkContent(pemailArray);
@@ -2136,15 +2136,15 @@ namespace EAGetMail
                         if(m_hasHtmlBody)
                         {
                             firstFilePart.SubParts = pemailArray;
-                            m_textPart = applyPart.GetText(m_data);
+                            m_textPart = firstPart.GetText(m_data);
                             m_hasTextBody = true;
                             emailArray.RemoveAt(0);
                             return;
                         }
                         if(m_hasTextBody)
                         {
-                            m_textPart = applyPart.GetText(m_data);
-                            m_bodyHeaders = (HeaderCollection) applyPart.Headers.Copy();
+                            m_textPart = firstPart.GetText(m_data);
+                            m_bodyHeaders = (HeaderCollection) firstPart.Headers.Copy();
                             m_hasTextBody = true;
                             emailArray.RemoveAt(0);
                             return;
@@ -2157,8 +2157,8 @@ namespace EAGetMail
                             if(String.Compare(mimeType, 0, "text/htm", 0,
                                     "text/htm".Length, true) == 0)
                             {
-                                m_textPart = applyPart.GetText(m_data);
-                                m_bodyHeaders = (HeaderCollection) applyPart.Headers.Copy();
+                                m_textPart = firstPart.GetText(m_data);
+                                m_bodyHeaders = (HeaderCollection) firstPart.Headers.Copy();
                                 m_hasTextBody = true;
                                 m_mailBody.RemoveAt(0);
                                 m_hasHtmlBody = true;
@@ -2322,16 +2322,16 @@ namespace EAGetMail
             to.Clear();
             int nHeaders = m_headerCollection.Count;
 
-            StringBuilder ba = new StringBuilder();
+            StringBuilder values = new StringBuilder();
 
             for(int n = 0; n < nHeaders; n++)
             {
-                HeaderItem hp = m_headerCollection[n] as HeaderItem;
+                HeaderItem item = m_headerCollection[n] as HeaderItem;
                 
-                if(String.Compare(hp.HeaderKey, field, true) == 0)
+                if(String.Compare(item.HeaderKey, field, true) == 0)
                 {
-                    ba.Append(hp.HeaderValue.Trim("\r\n \t,;".ToCharArray()));
-                    ba.Append(",");
+                    values.Append(item.HeaderValue.Trim("\r\n \t,;".ToCharArray()));
+                    values.Append(",");
                 }
             }
 
@@ -2348,10 +2348,10 @@ namespace EAGetMail
             
             while(true)
             {
-                nindex = ba.ToString().IndexOfAny(splitchars.ToCharArray(), nindex);
+                nindex = values.ToString().IndexOfAny(splitchars.ToCharArray(), nindex);
                 if(nindex == -1)
                 {
-                    addr = ba.ToString().Substring(nstart);
+                    addr = values.ToString().Substring(nstart);
                     addr = addr.Trim(escapechars.ToCharArray());
                     if(addr.Length > 0)
                     {
@@ -2359,13 +2359,13 @@ namespace EAGetMail
                     }
                     break;
                 }
-                char ch = ba[nindex];
+                char ch = values[nindex];
 
                 if(ch == '\"')
                     quotationHint = !quotationHint;
                 if(!(quotationHint) && ch != '\"')
                 {
-                    addr = ba.ToString().Substring(nstart, nindex - nstart);
+                    addr = values.ToString().Substring(nstart, nindex - nstart);
                     addr = addr.Trim(escapechars.ToCharArray());
                     if(addr.Length > 0)
                     {

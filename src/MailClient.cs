@@ -2034,7 +2034,7 @@ namespace EAGetMail
             get { return m_server; }
         }
 
-        public void WriteLog(string v)
+        public void WriteLog(string text)
         {
             if (m_logFileName == null)
             {
@@ -2047,7 +2047,7 @@ namespace EAGetMail
             try
             {
                 FileStream stream = new FileStream(m_logFileName, FileMode.OpenOrCreate, FileAccess.ReadWrite);
-                byte[] bytes = Encoding.Default.GetBytes(v);
+                byte[] bytes = Encoding.Default.GetBytes(text);
                 stream.Seek(0L, SeekOrigin.End);
                 stream.Write(bytes, 0, bytes.Length);
                 stream.Close();

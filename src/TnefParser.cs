@@ -100,7 +100,7 @@ namespace EAGetMail
 		private Attachment m_cAttachment = null;
 		private int m_bodyCount = 0;
 		private string m_attachmentFileName = "";
-		private System.Collections.ArrayList m_ar = new System.Collections.ArrayList();
+		private System.Collections.ArrayList m_attachments = new System.Collections.ArrayList();
 		bool m_bIncludeRTFBody = true;
 		private Encoding m_encoding = Encoding.Default;
 		string m_calendarDescription = "";
@@ -187,26 +187,26 @@ namespace EAGetMail
 
 		}
 
-		private static string FetchCPGVal(string p_sVal, string p_sDefault)
+		private static string GetMetaCharset(string html, string defaultCharset)
 		{
 			// the character-set of the meta tag, else the default
-			string sCharset_eui = p_sDefault;
+			string charset = defaultCharset;
 
 			try
 			{
 				Regex obj = new Regex("<meta[^>]*charset[ \t]*=[ \t\"]*([^<> \r\n\"]*)", RegexOptions.IgnoreCase | RegexOptions.Multiline);
 
-				if (obj.IsMatch(p_sVal))
+				if (obj.IsMatch(html))
 				{
-					Match m = obj.Match(p_sVal);
-					sCharset_eui = m.Groups[1].Value;
+					Match m = obj.Match(html);
+					charset = m.Groups[1].Value;
 				}
 			}
 			catch (Exception)
 			{
 			}
 
-			return sCharset_eui;
+			return charset;
 		}
 
 
@@ -274,20 +274,20 @@ namespace EAGetMail
 			}
 
 			this.m_bodyCount++;
-			Attachment am = new Attachment();
+			Attachment rtfAttachment = new Attachment();
 			string strAttachmentName = string.Format("{0}{1}.{2}", "BODY", m_bodyCount.ToString("d3"), "RTF");
-			am.m_noheader = true;
-			am.Headers.Add(string.Format("Content-Type:application/rtf;\r\n\tcharset={0};\r\n\tname=\"{1}\"", MimeHelper.GetCharsetName(m_encoding.CodePage), strAttachmentName));
+			rtfAttachment.m_noheader = true;
+			rtfAttachment.Headers.Add(string.Format("Content-Type:application/rtf;\r\n\tcharset={0};\r\n\tname=\"{1}\"", MimeHelper.GetCharsetName(m_encoding.CodePage), strAttachmentName));
 			if (pBuf[pBuf.Length - 1] == 0)
 			{
 				// with \0 on the end
 				ilen = ilen - 1;
 			}
-			am.m_startIndex = 0;
-			am.m_len = (int)ilen;
-			am.m_data = new byte[(long)ilen];
-			System.Buffer.BlockCopy(pBuf, outlen, am.m_data, 0, (int)ilen);
-			m_ar.Add(am);
+			rtfAttachment.m_startIndex = 0;
+			rtfAttachment.m_len = (int)ilen;
+			rtfAttachment.m_data = new byte[(long)ilen];
+			System.Buffer.BlockCopy(pBuf, outlen, rtfAttachment.m_data, 0, (int)ilen);
+			m_attachments.Add(rtfAttachment);
 		}
 
 		private void ParseCompressedRTF(MailBuffer ptrDAT)
@@ -362,7 +362,7 @@ namespace EAGetMail
 							hAttachment.m_len--;
 						}
 
-						m_ar.Add(hAttachment);
+						m_attachments.Add(hAttachment);
 					}
 					return;
 				case RTF_COMPRESSED:
@@ -1019,13 +1019,13 @@ namespace EAGetMail
 			encoded = new byte[encodedLen];
 			MimeHelper.EncodeBase64(calData, 76, "\r\n", ref encoded, ref encodedLen);
 
-			Attachment am = new Attachment();
-			am.m_data = encoded;
-			am.m_startIndex = 0;
-			am.m_len = encoded.Length;
-			am.Headers.Add("Content-Type", contentType);
-			am.Headers.Add("Content-Transfer-Encoding", "base64");
-			m_ar.Add(am);
+			Attachment calendarAttachment = new Attachment();
+			calendarAttachment.m_data = encoded;
+			calendarAttachment.m_startIndex = 0;
+			calendarAttachment.m_len = encoded.Length;
+			calendarAttachment.Headers.Add("Content-Type", contentType);
+			calendarAttachment.Headers.Add("Content-Transfer-Encoding", "base64");
+			m_attachments.Add(calendarAttachment);
 			return true;
 		}
 
@@ -1389,12 +1389,12 @@ namespace EAGetMail
 
 								m_bodyCount++;
 
-								Attachment am = new Attachment();
+								Attachment htmlAttachment = new Attachment();
 
 								string strAttachmentName = string.Format("{0}{1}.{2}", "BODY", m_bodyCount.ToString("d3"), "htm");
-								am.m_noheader = true;
-								am.m_startIndex = 0;
-								am.m_len = cblen2;
+								htmlAttachment.m_noheader = true;
+								htmlAttachment.m_startIndex = 0;
+								htmlAttachment.m_len = cblen2;
 
 								// skip the tail \0
 								MailBuffer pTbyBuffer = ptrDAT.Copy();
@@ -1407,33 +1407,33 @@ namespace EAGetMail
 									{
 										break;
 									}
-									am.m_len--;
+									htmlAttachment.m_len--;
 								}
 
-								am.m_data = new byte[am.m_len];
+								htmlAttachment.m_data = new byte[htmlAttachment.m_len];
 
 								System.Buffer.BlockCopy(
 									ptrDAT.Buffer,
 									ptrDAT.Index,
-									am.m_data,
+									htmlAttachment.m_data,
 									0,
-									am.m_len
+									htmlAttachment.m_len
 									);
 
 								string s = "";
 
 								if (cblen2 < 2048)
 								{
-									s = System.Text.Encoding.Default.GetString(am.m_data, 0, am.m_len);
+									s = System.Text.Encoding.Default.GetString(htmlAttachment.m_data, 0, htmlAttachment.m_len);
 								}
 								else
 								{
-									s = System.Text.Encoding.Default.GetString(am.m_data, 0, 2048);
+									s = System.Text.Encoding.Default.GetString(htmlAttachment.m_data, 0, 2048);
 								}
 
-								string charset = FetchCPGVal(s, MimeHelper.GetCharsetName(m_encoding.CodePage));
-								am.Headers.Add(string.Format("Content-Type:text/html;\r\n\tcharset={0};\r\n\tname=\"{1}\"", charset, strAttachmentName));
-								m_ar.Add(am);
+								string charset = GetMetaCharset(s, MimeHelper.GetCharsetName(m_encoding.CodePage));
+								htmlAttachment.Headers.Add(string.Format("Content-Type:text/html;\r\n\tcharset={0};\r\n\tname=\"{1}\"", charset, strAttachmentName));
+								m_attachments.Add(htmlAttachment);
 							}
 							else if (attPropID == PROP_ID_MESSAGE_CLASS)
 							{
@@ -1486,7 +1486,7 @@ namespace EAGetMail
 		{
 			// Parse MAPIPROPS data stream.		
 			string attName = "";
-			string chil = "";
+			string contentId = "";
 
 			MailBuffer ptrDAT = (MailBuffer)data;
 			uint mvalue = ATTACH_BY_REF_ONLY;
@@ -1690,7 +1690,7 @@ namespace EAGetMail
 							{
 								byte[] fmtBuffer = new byte[attCount4];
 								Buffer.BlockCopy(ptrDAT.Buffer, ptrDAT.Index, fmtBuffer, 0, fmtBuffer.Length);
-								chil = RemoveNullChar(m_encoding.GetString(fmtBuffer, 0, fmtBuffer.Length));
+								contentId = RemoveNullChar(m_encoding.GetString(fmtBuffer, 0, fmtBuffer.Length));
 							}
 							else if (attPropID == PROP_ID_ATTACH_DATA_BIN)
 							{
@@ -1753,31 +1753,31 @@ namespace EAGetMail
 				}
 
 				MailBuffer ptrbyte = (MailBuffer)attBin;
-				byte[] bc = new byte[4];
-				int ib = 0;
+				byte[] signatureBytes = new byte[4];
+				int tnefStart = 0;
 
 				for (; ptrbyte.Length >= sizeof(int); ptrbyte = MailBuffer.Advance(ptrbyte, sizeof(int)))
 				{
 					System.Buffer.BlockCopy(
 						ptrbyte.Buffer,
 						ptrbyte.Index,
-						bc,
+						signatureBytes,
 						0,
 						sizeof(int)
 						);
 
-					int sig = ParseMAPIInt(bc);
+					int sig = ParseMAPIInt(signatureBytes);
 
 					if (sig == TNEF_SIGNATURE)
 					{
-						ib = ptrbyte.Index;
+						tnefStart = ptrbyte.Index;
 						break;
 					}
 				}
 
 				att.m_data = attBin;
-				att.m_startIndex = ib;
-				att.m_len = attBin.Length - ib;
+				att.m_startIndex = tnefStart;
+				att.m_len = attBin.Length - tnefStart;
 			}
 
 			if (0 == string.Compare(attName, "smime.p7m", true))
@@ -1835,14 +1835,14 @@ namespace EAGetMail
 				}
 			}
 
-			if (chil.Length > 0)
+			if (contentId.Length > 0)
 			{
 				att.Headers.Add(
 					"Content-ID",
-					string.Format("<{0}>", chil)
+					string.Format("<{0}>", contentId)
 					);
 
-				att.m_cid = chil;
+				att.m_cid = contentId;
 			}
 		}
 
@@ -2183,7 +2183,7 @@ namespace EAGetMail
 							m_cAttachment.m_len = 2;
 						}
 
-						m_ar.Add(m_cAttachment);
+						m_attachments.Add(m_cAttachment);
 						m_cAttachment = null;
 					}
 
@@ -2256,7 +2256,7 @@ namespace EAGetMail
 			string attendees,
 			string description)
 		{
-			this.m_ar.Clear();
+			this.m_attachments.Clear();
 			this.m_DATA = (MailBuffer)data;
 			m_calendarAttendees = attendees;
 			m_calendarDescription = FoldVCalText(description);
@@ -2292,10 +2292,10 @@ namespace EAGetMail
 				}
 			}
 
-			int count = this.m_ar.Count;
+			int count = this.m_attachments.Count;
 			if (count > 0)
 			{
-				return this.m_ar[0] as Attachment;
+				return this.m_attachments[0] as Attachment;
 			}
 
 			return null;
@@ -2311,7 +2311,7 @@ namespace EAGetMail
 		{
 			m_bIncludeRTFBody = includeRTFBody;
 			this.m_bodyCount = 0;
-			this.m_ar.Clear();
+			this.m_attachments.Clear();
 			this.m_DATA = (MailBuffer)data;
 
 			if (!this.TNEF_FindSignature())
@@ -2348,11 +2348,11 @@ namespace EAGetMail
 				}
 			}
 
-			int size = this.m_ar.Count;
+			int size = this.m_attachments.Count;
 			Attachment[] sAtts = new Attachment[size];
 			for (int i = 0; i < size; i++)
 			{
-				sAtts[i] = this.m_ar[i] as Attachment;
+				sAtts[i] = this.m_attachments[i] as Attachment;
 			}
 
 			return sAtts;
