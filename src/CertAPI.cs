@@ -390,7 +390,7 @@ namespace EAGetMail
 			
 			DetachedVerifyParams verifyParams = new DetachedVerifyParams(); 
 			verifyParams.StructSize = (uint)Marshal.SizeOf(verifyParams);
-			verifyParams.Flags = (uint)(ProviderFlag | SilentFlag);
+			verifyParams.Flags = ProviderFlag | SilentFlag;
 			verifyParams.CertificatesPointer = IntPtr.Zero;
 			verifyParams.ExtraPointer = IntPtr.Zero;
 			verifyParams.AuxiliaryPointer = IntPtr.Zero;

@@ -1047,7 +1047,7 @@ namespace EAGetMail
             len = bccList.Count;
             for(i=0; i < len; i++)
             {
-                MailAddress bcc = bccList[i] as MailAddress;
+                MailAddress bcc = bccList[i];
                 strName = bcc.Name;
                 strTemp = String.Format(
                     "ATTENDEE;" +
@@ -1692,7 +1692,6 @@ namespace EAGetMail
             loadMimeOption(null, null);
 
             string header = this.Headers.ToString();
-            header.ToCharArray();
             byte[] headerbyte = System.Text.Encoding.Default.GetBytes(header);
 
             MailBuffer str = (MailBuffer)m_data;
@@ -1989,7 +1988,7 @@ namespace EAGetMail
                     if(String.Compare(tmp, 0,  "text/htm", 0, "text/htm".Length, true) == 0)
                     {
                         m_htmlPart = part.GetText(m_data);
-                        m_bodyHeaders = (HeaderCollection) part.Headers.Copy();
+                        m_bodyHeaders = part.Headers.Copy();
                         removeHtml = n;
                         m_hasHtmlBody=true;
                         break;
@@ -1997,7 +1996,7 @@ namespace EAGetMail
                     else if(String.Compare(tmp, 0, "htm", 0, "htm".Length, true) == 0)
                     {
                         m_htmlPart = part.GetText(m_data);
-                        m_bodyHeaders = (HeaderCollection) part.Headers.Copy();
+                        m_bodyHeaders = part.Headers.Copy();
                         removeHtml = n;
                         m_hasHtmlBody=true;
                         break;
@@ -2008,7 +2007,7 @@ namespace EAGetMail
                              "text/plain".Length, true) == 0)
                     {
                         m_textPart = part.GetText(m_data);
-                        m_bodyHeaders = (HeaderCollection) part.Headers.Copy();
+                        m_bodyHeaders = part.Headers.Copy();
                         isText = true;
                         removeText = n;
                         m_hasTextBody=true;
@@ -2016,7 +2015,7 @@ namespace EAGetMail
                     else if(String.Compare(tmp, "text", true) == 0)
                     {
                         m_textPart = part.GetText(m_data);
-                        m_bodyHeaders = (HeaderCollection) part.Headers.Copy();
+                        m_bodyHeaders = part.Headers.Copy();
                         isText = true;
                         removeText = n;
                         m_hasTextBody=true;
@@ -2024,7 +2023,7 @@ namespace EAGetMail
                     else if(tmp.Length == 0)
                     {
                         m_textPart = part.GetText(m_data);
-                        m_bodyHeaders = (HeaderCollection) part.Headers.Copy();
+                        m_bodyHeaders = part.Headers.Copy();
                         isText = true;
                         removeText = n;
                         m_hasTextBody=true;
@@ -2144,7 +2143,7 @@ namespace EAGetMail
                         if(m_hasTextBody)
                         {
                             m_textPart = firstPart.GetText(m_data);
-                            m_bodyHeaders = (HeaderCollection) firstPart.Headers.Copy();
+                            m_bodyHeaders = firstPart.Headers.Copy();
                             m_hasTextBody = true;
                             emailArray.RemoveAt(0);
                             return;
@@ -2158,7 +2157,7 @@ namespace EAGetMail
                                     "text/htm".Length, true) == 0)
                             {
                                 m_textPart = firstPart.GetText(m_data);
-                                m_bodyHeaders = (HeaderCollection) firstPart.Headers.Copy();
+                                m_bodyHeaders = firstPart.Headers.Copy();
                                 m_hasTextBody = true;
                                 m_mailBody.RemoveAt(0);
                                 m_hasHtmlBody = true;
@@ -2326,7 +2325,7 @@ namespace EAGetMail
 
             for(int n = 0; n < nHeaders; n++)
             {
-                HeaderItem item = m_headerCollection[n] as HeaderItem;
+                HeaderItem item = m_headerCollection[n];
                 
                 if(String.Compare(item.HeaderKey, field, true) == 0)
                 {

@@ -713,7 +713,7 @@ namespace EAGetMail
                     }
                 }
                 IntPtr infoPtr = IntPtr.Zero;
-                if (SspiNative.QuerySecurityPackageInfoW(package, ref infoPtr) != (int)SspiNative.SEC_E_OK)
+                if (SspiNative.QuerySecurityPackageInfoW(package, ref infoPtr) != SspiNative.SEC_E_OK)
                 {
                     throw new Win32Exception();
                 }
@@ -722,7 +722,7 @@ namespace EAGetMail
                 tokenBuffer = Marshal.AllocHGlobal((int)maxToken);
                 SspiNative.FreeContextBuffer(infoPtr);
                 SspiNative.AuthIdentity identity = default(SspiNative.AuthIdentity);
-                identity.Flags = (uint)SspiNative.SEC_WINNT_AUTH_IDENTITY_UNICODE;
+                identity.Flags = SspiNative.SEC_WINNT_AUTH_IDENTITY_UNICODE;
                 string user = server.User;
                 string password = server.Password;
                 string userName = user;
@@ -901,7 +901,7 @@ namespace EAGetMail
                     inBuffer.Type = SspiNative.SECBUFFER_TOKEN;
                     inBuffer.Pointer = input;
                     Marshal.StructureToPtr(inBuffer, inBufferPtr, deleteOld);
-                    inDesc.Version = 0;
+                    inDesc.Version = SspiNative.SECBUFFER_VERSION;
                     inDesc.Count = 1;
                     inDesc.Buffers = inBufferPtr;
                 }
@@ -936,7 +936,7 @@ namespace EAGetMail
                     throw new Win32Exception(result);
                 }
                 context.HasContext = true;
-                if (result == (int)SspiNative.SEC_I_COMPLETE_NEEDED || result == (int)SspiNative.SEC_I_COMPLETE_AND_CONTINUE)
+                if (result == SspiNative.SEC_I_COMPLETE_NEEDED || result == SspiNative.SEC_I_COMPLETE_AND_CONTINUE)
                 {
                     try
                     {
@@ -962,7 +962,7 @@ namespace EAGetMail
                 {
                     context.Initialized = true;
                 }
-                done = result != (int)SspiNative.SEC_I_CONTINUE_NEEDED && result != (int)SspiNative.SEC_I_COMPLETE_AND_CONTINUE;
+                done = result != SspiNative.SEC_I_CONTINUE_NEEDED && result != SspiNative.SEC_I_COMPLETE_AND_CONTINUE;
             }
             catch (Exception ex)
             {
@@ -1302,7 +1302,7 @@ namespace EAGetMail
                 m_schannelCredential.EnabledProtocols = SspiNative.SP_PROT_TLS1_CLIENT;
                 m_schannelCredential.SupportedAlgCount = 1;
                 m_schannelCredential.SupportedAlgs = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(uint)));
-                Marshal.WriteInt32(m_schannelCredential.SupportedAlgs, (int)SspiNative.SupportedAlgorithm);
+                Marshal.WriteInt32(m_schannelCredential.SupportedAlgs, (int)SspiNative.CALG_RSA_KEYX);
                 m_schannelCredential.Flags = SspiNative.SCH_CRED_NO_DEFAULT_CREDS | SspiNative.SCH_CRED_AUTO_CRED_VALIDATION;
                 IntPtr credentialPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SchannelCredential)));
                 Marshal.StructureToPtr(m_schannelCredential, credentialPtr, deleteOld);
@@ -1311,7 +1311,7 @@ namespace EAGetMail
                 Marshal.FreeBSTR(packageName);
                 m_schannelCredential = (SspiNative.SchannelCredential)Marshal.PtrToStructure(credentialPtr, typeof(SspiNative.SchannelCredential));
                 Marshal.FreeHGlobal(credentialPtr);
-                if (result != (int)SspiNative.SEC_E_OK)
+                if (result != SspiNative.SEC_E_OK)
                 {
                     throw new Win32Exception(result);
                 }
@@ -1363,7 +1363,7 @@ namespace EAGetMail
                 Marshal.FreeHGlobal(bufferPtr);
                 descPtr = IntPtr.Zero;
                 bufferPtr = IntPtr.Zero;
-                if (result != (int)SspiNative.SEC_I_CONTINUE_NEEDED)
+                if (result != SspiNative.SEC_I_CONTINUE_NEEDED)
                 {
                     throw new Win32Exception(result);
                 }
@@ -1549,10 +1549,10 @@ namespace EAGetMail
             try
             {
                 int received = 0;
-                result = (int)SspiNative.SEC_I_CONTINUE_NEEDED;
-                while (result == (int)SspiNative.SEC_I_CONTINUE_NEEDED || (result == (int)SspiNative.SEC_E_INCOMPLETE_MESSAGE || result == (int)SspiNative.SEC_I_INCOMPLETE_CREDENTIALS))
+                result = SspiNative.SEC_I_CONTINUE_NEEDED;
+                while (result == SspiNative.SEC_I_CONTINUE_NEEDED || (result == SspiNative.SEC_E_INCOMPLETE_MESSAGE || result == SspiNative.SEC_I_INCOMPLETE_CREDENTIALS))
                 {
-                    if (received == 0 || result == (int)SspiNative.SEC_E_INCOMPLETE_MESSAGE)
+                    if (received == 0 || result == SspiNative.SEC_E_INCOMPLETE_MESSAGE)
                     {
                         int count = SocketReceive(data, received, capacity - received);
                         received += count;
@@ -1619,7 +1619,7 @@ namespace EAGetMail
                     result = SspiNative.InitializeSecurityContextW(ref m_credentialHandle, contextPtr, IntPtr.Zero, flags, 0, SspiNative.SECURITY_NATIVE_DREP, inDescPtr, 0, ref newContext, outDescPtr, ref attributes, expiry);
                     m_contextHandle = (SspiNative.SecurityHandle)Marshal.PtrToStructure(contextPtr, typeof(SspiNative.SecurityHandle));
                     Marshal.FreeHGlobal(contextPtr);
-                    if (result == (int)SspiNative.SEC_E_OK || result == (int)SspiNative.SEC_I_CONTINUE_NEEDED || (result < 0 && (attributes & SspiNative.ISC_REQ_EXTENDED_ERROR) > 0))
+                    if (result == SspiNative.SEC_E_OK || result == SspiNative.SEC_I_CONTINUE_NEEDED || (result < 0 && (attributes & SspiNative.ISC_REQ_EXTENDED_ERROR) > 0))
                     {
                         outDesc = (SspiNative.SecurityBufferDescriptor)Marshal.PtrToStructure(outDescPtr, typeof(SspiNative.SecurityBufferDescriptor));
                         outBuffer = (SspiNative.SecurityBuffer)Marshal.PtrToStructure(outDesc.Buffers, typeof(SspiNative.SecurityBuffer));
@@ -1631,9 +1631,9 @@ namespace EAGetMail
                             SocketSend(token, false);
                         }
                     }
-                    if (result != (int)SspiNative.SEC_E_INCOMPLETE_MESSAGE)
+                    if (result != SspiNative.SEC_E_INCOMPLETE_MESSAGE)
                     {
-                        if (result == (int)SspiNative.SEC_E_OK)
+                        if (result == SspiNative.SEC_E_OK)
                         {
                             m_contextCreated = true;
                             inDesc = (SspiNative.SecurityBufferDescriptor)Marshal.PtrToStructure(inDescPtr, typeof(SspiNative.SecurityBufferDescriptor));
@@ -1652,9 +1652,9 @@ namespace EAGetMail
                         {
                             throw new Win32Exception(result);
                         }
-                        if (result == (int)SspiNative.SEC_I_INCOMPLETE_CREDENTIALS)
+                        if (result == SspiNative.SEC_I_INCOMPLETE_CREDENTIALS)
                         {
-                            result = (int)SspiNative.SEC_I_CONTINUE_NEEDED;
+                            result = SspiNative.SEC_I_CONTINUE_NEEDED;
                         }
                         else
                         {
@@ -1764,7 +1764,7 @@ namespace EAGetMail
                     m_useFallbackSspi = true;
                     result = SspiNative.DecryptMessage(ref m_contextHandle, ref desc, 0, ref quality);
                 }
-                if (result == (int)SspiNative.SEC_E_INCOMPLETE_MESSAGE)
+                if (result == SspiNative.SEC_E_INCOMPLETE_MESSAGE)
                 {
                     Marshal.FreeHGlobal(buffersPtr);
                     Marshal.FreeHGlobal(dataPtr);
@@ -2345,7 +2345,7 @@ namespace EAGetMail
                     int contentLength = 0;
                     try
                     {
-                        contentLength = int.Parse((headers[pos] as HeaderItem).HeaderValue);
+                        contentLength = int.Parse(headers[pos].HeaderValue);
                     }
                     catch (Exception)
                     {
@@ -2395,7 +2395,7 @@ namespace EAGetMail
             HeaderItem item;
             for (i = 0; i < count; i++)
             {
-                item = headers[i] as HeaderItem;
+                item = headers[i];
                 if (string.Compare("Proxy-Authenticate", item.HeaderKey, true) == 0)
                 {
                     methods += item.HeaderValue;
@@ -2411,7 +2411,7 @@ namespace EAGetMail
             int pos = headers.SearchKey("Proxy-Connection");
             if (pos != -1)
             {
-                string connection = (headers[pos] as HeaderItem).HeaderValue.Trim(" \t\r\n;:".ToCharArray());
+                string connection = headers[pos].HeaderValue.Trim(" \t\r\n;:".ToCharArray());
                 if (string.Compare(connection, "Close", true) == 0)
                 {
                     Close();
@@ -2454,7 +2454,7 @@ namespace EAGetMail
                 try
                 {
                     IntPtr infoPtr = IntPtr.Zero;
-                    if (SspiNative.QuerySecurityPackageInfoW(package, ref infoPtr) != (int)SspiNative.SEC_E_OK)
+                    if (SspiNative.QuerySecurityPackageInfoW(package, ref infoPtr) != SspiNative.SEC_E_OK)
                     {
                         throw new Win32Exception();
                     }
@@ -2463,7 +2463,7 @@ namespace EAGetMail
                     tokenBuffer = Marshal.AllocHGlobal((int)maxToken);
                     SspiNative.FreeContextBuffer(infoPtr);
                     SspiNative.AuthIdentity identity = default(SspiNative.AuthIdentity);
-                    identity.Flags = (uint)SspiNative.SEC_WINNT_AUTH_IDENTITY_UNICODE;
+                    identity.Flags = SspiNative.SEC_WINNT_AUTH_IDENTITY_UNICODE;
                     string user = server.SocksProxyUser;
                     string password = server.SocksProxyPassword;
                     string userName = user;
@@ -2513,7 +2513,7 @@ namespace EAGetMail
                     {
                         throw new ProxyServerException(statusCode, headerText);
                     }
-                    string challengeText = (headers[pos] as HeaderItem).HeaderValue.Trim("\r\n \t".ToCharArray());
+                    string challengeText = headers[pos].HeaderValue.Trim("\r\n \t".ToCharArray());
                     if (string.Compare(challengeText, 0, "NTLM", 0, "NTLM".Length, true) == 0)
                     {
                         challengeText = challengeText.Substring("NTLM".Length).Trim("\r\n \t".ToCharArray());

@@ -522,7 +522,7 @@ namespace EAGetMail
                         {
                             cursor = MailBuffer.Next(cursor);
                         }
-                        if (cursor.Current == (byte)0)
+                        if (cursor.Current == 0)
                         {
                             break;
                         }
@@ -812,7 +812,7 @@ namespace EAGetMail
                 {
                     if (output != null)
                     {
-                        output[written] = (byte)value;
+                        output[written] = value;
                     }
 
                     written++;
@@ -1598,7 +1598,7 @@ namespace EAGetMail
                             terminator = (byte)'"';
                         }
 
-                        MailBuffer valueEnd = cursor.IndexOf((byte)terminator);
+                        MailBuffer valueEnd = cursor.IndexOf(terminator);
 
                         if (valueEnd == null)
                         {

@@ -42,7 +42,7 @@ namespace EAGetMail
         public const uint SP_PROT_TLS1_CLIENT = 0x00000080;
         public const uint SCH_CRED_NO_DEFAULT_CREDS = 0x00000010;
         public const uint SCH_CRED_AUTO_CRED_VALIDATION = 0x00000020;
-        public const uint SupportedAlgorithm = 0x0000a400; // CALG_RSA_KEYX
+        public const uint CALG_RSA_KEYX = 0x0000a400;
         public const string UNISP_NAME = "Microsoft Unified Security Protocol Provider";
 
         [StructLayout(LayoutKind.Sequential)]

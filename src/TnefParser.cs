@@ -219,11 +219,11 @@ namespace EAGetMail
 			int cValid = 0;
 			int curInPos = 0;
 
-			byte[] pBuf = new byte[outlen + (long)ilen];
+			byte[] pBuf = new byte[outlen + ilen];
 			System.Buffer.BlockCopy(myRTF, 0, pBuf, 0, outlen);
 
 			int i = outlen;
-			while (i < (long)ilen + outlen)
+			while (i < ilen + outlen)
 			{
 				if (cValid++ % 8 == 0)
 				{
@@ -763,7 +763,7 @@ namespace EAGetMail
 			MailBuffer ptrProp = ptrDAT.Copy();
 			uint propType = 0;
 
-			if (!FindMAPIProp(ref ptrProp, 0x001A, ref propType, false))
+			if (!FindMAPIProp(ref ptrProp, PROP_ID_MESSAGE_CLASS, ref propType, false))
 			{
 				return false;
 			}
@@ -1059,9 +1059,9 @@ namespace EAGetMail
 				uint attPropID = (uint)ParseMapiShort(cbvalue);
 				WordToDWord(propType, attPropID);
 
-				if ((propType & (uint)MV_FLAG) != 0)
+				if ((propType & MV_FLAG) != 0)
 				{
-					propType = propType - (uint)MV_FLAG;
+					propType = propType - MV_FLAG;
 				}
 
 				// named property
