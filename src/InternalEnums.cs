@@ -15,14 +15,14 @@ namespace EAGetMail
         EncodingBase64 = 3
     }
 
-    enum AuthState
+    enum QuotedPrintableMode
     {
         Normal = 0,
         EncodingWord = 1,
         Completed = 2
     }
 
-    enum ProxyMode
+    enum MessageIdFormat
     {
         IDFormatNormal = 0,
         IDFormatExchange = 1,

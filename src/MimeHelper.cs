@@ -889,7 +889,7 @@ namespace EAGetMail
 
             return encoding.GetString(content, 0, content.Length);
         }
-        public static string GenerateMessageId(string domain, ProxyMode format, long ticks, int sequence)
+        public static string GenerateMessageId(string domain, MessageIdFormat format, long ticks, int sequence)
         {
             string seed = String.Format("{0}{1}", ticks, sequence);
             MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
@@ -906,11 +906,11 @@ namespace EAGetMail
             id.Remove(24, 3);
             id.Insert(24, sequenceText);
 
-            if (format == ProxyMode.IDFormatNormal)
+            if (format == MessageIdFormat.IDFormatNormal)
             {
                 return String.Format("<{0}@{1}>", id.ToString(), domain);
             }
-            else if (format == ProxyMode.IDFormatExchange)
+            else if (format == MessageIdFormat.IDFormatExchange)
             {
                 id[0] = '0';
                 id[1] = '0';
@@ -921,7 +921,7 @@ namespace EAGetMail
                 id.Remove(30, id.Length - 30);
                 return String.Format("<{0}@{1}>", id.ToString(), domain);
             }
-            else if (format == ProxyMode.IDFormatOther)
+            else if (format == MessageIdFormat.IDFormatOther)
             {
                 id.Remove(28, id.Length - 28);
                 string hex = id.ToString();
@@ -946,7 +946,7 @@ namespace EAGetMail
             string domain = "pocketpc.local";
             return domain;
         }
-        public static string GenerateBoundary(string domain, ProxyMode format, int sequence)
+        public static string GenerateBoundary(string domain, MessageIdFormat format, int sequence)
         {
             long ticks = DateTime.Now.Ticks;
             uint lowTicks = (uint)ticks;
@@ -1002,9 +1002,9 @@ namespace EAGetMail
             }
             return name;
         }
-        protected static bool NeedsQuotedPrintable(byte value, AuthState mode)
+        protected static bool NeedsQuotedPrintable(byte value, QuotedPrintableMode mode)
         {
-            if (mode == AuthState.Normal)
+            if (mode == QuotedPrintableMode.Normal)
             {
                 return (value == 61 ||
                        value > 126 ||
@@ -1014,7 +1014,7 @@ namespace EAGetMail
                             value != 9 &&
                             value != 32));
             }
-            else if (mode == AuthState.EncodingWord)
+            else if (mode == QuotedPrintableMode.EncodingWord)
             {
                 return (value == 61 ||
                        value > 126 ||
@@ -1079,7 +1079,7 @@ namespace EAGetMail
             }
             else
             {
-                string quoted = EncodeQuotedPrintable(nameBytes, LineLength, FoldingChars, AuthState.EncodingWord);
+                string quoted = EncodeQuotedPrintable(nameBytes, LineLength, FoldingChars, QuotedPrintableMode.EncodingWord);
                 encodedName = String.Format("=?{0}?Q?{1}?=", charset, quoted);
             }
             return encodedName;
@@ -1710,7 +1710,7 @@ namespace EAGetMail
 
             return true;
         }
-        public static string EncodeQuotedPrintable(byte[] data, int lineLength, string lineBreak, AuthState mode)
+        public static string EncodeQuotedPrintable(byte[] data, int lineLength, string lineBreak, QuotedPrintableMode mode)
         {
             if (data.Length == 0)
             {
