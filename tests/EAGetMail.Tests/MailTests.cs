@@ -4,7 +4,7 @@ using Xunit;
 
 namespace EAGetMail.Tests
 {
-    // The jobs of class Mail, each through its public call on a message made here as a sender would.
+    // Class Mail, each call on a message made here as a sender would.
     public class MailTests
     {
         internal const string Sample =

@@ -4,8 +4,8 @@ using Xunit;
 
 namespace EAGetMail.Tests
 {
-    // The other jobs of class Mail: uuencode, reports, S/MIME flags, TNEF, changing and saving a message, helpers, licence.
-    public class MailJobsTests
+    // Class Mail on uuencoded and TNEF mail, reports and S/MIME flags; changing and saving a message, helpers, licence.
+    public class MailFormatsTests
     {
         [Fact]
         public void UuencodedMailWithoutMimeHeadersGivesItsAttachments()
