@@ -194,7 +194,7 @@ namespace EAGetMail
                 while(curstart.CurrentChar == ' ')
                     curstart = MailBuffer.Next(curstart);
                 MailBuffer filestart = curstart.IndexOfAny(" \t\n");
-                if(filestart != null && filestart.CurrentChar != 'n')
+                if(filestart != null && filestart.CurrentChar != '\n')
                     curstart = filestart.Copy();
                 filestart = curstart.IndexOf('\n');
                 if(filestart == null)
@@ -1562,6 +1562,8 @@ namespace EAGetMail
         public void Clear()
         {
             m_data = new byte[0];
+            m_from = null;
+            m_ReplyTo = null;
             m_attachments.Clear();
             m_headerCollection.Clear();
             m_toCollection.Clear();
@@ -1814,7 +1816,7 @@ namespace EAGetMail
             Regex r = new Regex(@"<(script|style|object)[^>]*>[^<]*</\1>", RegexOptions.Multiline|RegexOptions.IgnoreCase);
             ret = r.Replace(ret, "");
 
-            r = new Regex("</tr>|<br[ \t/]*>|<hr[ \t/]*>|</p>|</div></pre>", RegexOptions.Multiline|RegexOptions.IgnoreCase);
+            r = new Regex("</tr>|<br[ \t/]*>|<hr[ \t/]*>|</p>|</div>|</pre>", RegexOptions.Multiline|RegexOptions.IgnoreCase);
             ret = r.Replace(ret, "\r\n");
 
             r = new Regex("<[^>]*>", RegexOptions.Multiline|RegexOptions.IgnoreCase);
@@ -2159,7 +2161,7 @@ namespace EAGetMail
                                 m_textPart = firstPart.GetText(m_data);
                                 m_bodyHeaders = firstPart.Headers.Copy();
                                 m_hasTextBody = true;
-                                m_mailBody.RemoveAt(0);
+                                emailArray.RemoveAt(0);
                                 m_hasHtmlBody = true;
                                 m_htmlPart = firstSubPart.GetText(m_data);
                                 return;

@@ -1072,14 +1072,15 @@ namespace EAGetMail
             Encoding textEncoding = Encoding.GetEncoding(charset);
             byte[] nameBytes = textEncoding.GetBytes(fileName);
             string encodedName;
+            // one encoded word, with no line break inside it
             if (encoding == HeaderEncodingType.EncodingBase64)
             {
-                byte[] base64 = EncodeBase64(nameBytes, LineLength, FoldingChars);
+                byte[] base64 = EncodeBase64(nameBytes, LineLength, "");
                 encodedName = String.Format("=?{0}?B?{1}?=", charset, Encoding.ASCII.GetString(base64, 0, base64.Length));
             }
             else
             {
-                string quoted = EncodeQuotedPrintable(nameBytes, LineLength, FoldingChars, QuotedPrintableMode.EncodingWord);
+                string quoted = EncodeQuotedPrintable(nameBytes, nameBytes.Length * 3 + 1, "", QuotedPrintableMode.EncodingWord);
                 encodedName = String.Format("=?{0}?Q?{1}?=", charset, quoted);
             }
             return encodedName;
@@ -1309,7 +1310,7 @@ namespace EAGetMail
             int remainder = numberToBreak % 4;
             if (remainder != 0)
             {
-                numberToBreak += remainder;
+                numberToBreak += 4 - remainder;
             }
 
             int dataLength = dataToEncode.Length;
@@ -1393,7 +1394,7 @@ namespace EAGetMail
             try
             {
                 suffix = fileName.Substring(i);
-                RegistryKey typekey = Registry.ClassesRoot.OpenSubKey(suffix);
+                using RegistryKey typekey = Registry.ClassesRoot.OpenSubKey(suffix);
                 contentType = typekey.GetValue("Content Type") as string;
                 if (contentType == null)
                 {

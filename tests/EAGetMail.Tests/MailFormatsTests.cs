@@ -21,6 +21,10 @@ namespace EAGetMail.Tests
             mail.Load(MailTests.Bytes("Content-Type: application/octet-stream; name=two.txt\nContent-Transfer-Encoding: x-uuencode\n\n")
                 .Concat(Encoding.ASCII.GetBytes("begin 644 two.txt\n.2&5L;&\\L('=O<FQD(0H \n.2&5L;&\\L('=O<FQD(0H \n`\nend\n")).ToArray());
             Assert.Equal("Hello, world!\nHello, world!\n", Encoding.ASCII.GetString(mail.Attachments[0].Content));
+
+            // a begin line with no mode
+            mail = MailTests.Parse("Subject: uu\n\nbegin hello.txt\n.2&5L;&\\L('=O<FQD(0H \n`\nend\n");
+            Assert.Equal("hello.txt", Assert.Single(mail.Attachments).Name);
         }
 
         internal const string DeliveryStatus =
@@ -242,9 +246,12 @@ Hi
                 File.Delete(path);
             }
 
+            Assert.Equal("zhang@example.com", mail.ReplyTo.Address);
             mail.Clear();
             Assert.Empty(mail.Content);
             Assert.Equal("", mail.Subject);
+            Assert.Equal("", mail.From.Address);
+            Assert.Equal("", mail.ReplyTo.Address);
             Assert.Empty(mail.Attachments);
         }
 
@@ -259,10 +266,13 @@ Hi
             Mail mail = MailTests.Parse("Content-Type: multipart/mixed; boundary=b\n\n--b\nContent-Type: application/pdf; name=\"" + quoted + "\"\n\n%PDF\n--b--\n");
             Assert.Equal("été.pdf", mail.Attachments[0].Name);
             Assert.Equal("été.pdf", Mail.EncodeFileName("été.pdf", "utf-8", HeaderEncodingType.EncodingNone));
+            string longName = "Überraschung für die ganze Familie zum Geburtstag – Übersicht.pdf";
+            Assert.Equal("=?utf-8?B?" + Convert.ToBase64String(Encoding.UTF8.GetBytes(longName)) + "?=", Mail.EncodeFileName(longName, "utf-8", HeaderEncodingType.EncodingAuto));
 
             byte[] data = Enumerable.Range(0, 100).Select(i => (byte)i).ToArray();
             string encoded = Encoding.ASCII.GetString(Mail.EncodeBase64(data, 76, "\r\n"));
             Assert.Equal(Convert.ToBase64String(data, Base64FormattingOptions.InsertLineBreaks), encoded.TrimEnd());
+            Assert.Equal(encoded, Encoding.ASCII.GetString(Mail.EncodeBase64(data, 75, "\r\n")));
 
             Assert.Equal("application/octet-stream", Mail.GetContentTypebyFileName("noextension"));
         }

@@ -122,6 +122,7 @@ AAECAwQF/w==
             Mail mail = Parse("Subject: h\nContent-Type: text/html\n\n<html><body><p>Hello</p><script>x()</script>World</body></html>\n");
             Assert.Equal(BodyTextFormat.HtmlBodyOnly, mail.OriginalBodyFormat);
             Assert.Equal("Hello\r\nWorld", mail.TextBody.Trim());
+            Assert.Equal("One\r\nTwo", Parse("Content-Type: text/html\n\n<body><div>One</div><div>Two</div></body>\n").TextBody.Trim());
         }
     }
 }

@@ -34,6 +34,36 @@ iVBO
             Assert.Equal(2, mail.Attachments.Length);
             Assert.Equal("AB\r\nCD\r\n", Encoding.ASCII.GetString(mail.Attachments[0].Content));
             Assert.Equal(new byte[] { 0x89, 0x50, 0x4e }, mail.Attachments[1].Content);
+
+            // a nested list: a text part, then an alternative whose named HTML part becomes the HTML body
+            mail = MailTests.Parse(
+@"Content-Type: multipart/mixed; boundary=outer
+
+--outer
+Content-Type: multipart/mixed; boundary=inner
+
+--inner
+Content-Type: text/plain
+
+Hello text
+--inner
+Content-Type: multipart/alternative; boundary=alt
+
+--alt
+Content-Type: text/html; name=page.html
+
+<p>Hello html</p>
+--alt--
+--inner--
+--outer
+Content-Type: application/octet-stream; name=data.bin
+
+xyz
+--outer--
+");
+            Assert.Equal("Hello text", mail.TextBody);
+            Assert.Equal("<p>Hello html</p>", mail.HtmlBody);
+            Assert.Equal(new[] { "page.html", "data.bin" }, mail.Attachments.Select(a => a.Name));
         }
 
         [Fact]
