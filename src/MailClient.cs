@@ -386,6 +386,13 @@ namespace EAGetMail
                     int length = MailBuffer.Distance(end, pos);
                     byte[] encoded = new byte[length];
                     Buffer.BlockCopy(pos.Buffer, pos.Index, encoded, 0, length);
+                    for (int j = 0; j < length; j++)
+                    {
+                        if (encoded[j] == ',')
+                        {
+                            encoded[j] = (byte)'/';
+                        }
+                    }
                     string decoded = Encoding.UTF7.GetString(encoded, 0, encoded.Length);
                     result.Append(decoded);
                     rest = end.Copy();
@@ -2046,7 +2053,7 @@ namespace EAGetMail
             }
             try
             {
-                FileStream stream = new FileStream(m_logFileName, FileMode.OpenOrCreate, FileAccess.ReadWrite);
+                using FileStream stream = new FileStream(m_logFileName, FileMode.OpenOrCreate, FileAccess.ReadWrite);
                 byte[] bytes = Encoding.Default.GetBytes(text);
                 stream.Seek(0L, SeekOrigin.End);
                 stream.Write(bytes, 0, bytes.Length);
@@ -2153,6 +2160,7 @@ namespace EAGetMail
                     {
                         throw ex;
                     }
+                    Close();
                     i++;
                     continue;
                 }
@@ -2748,7 +2756,7 @@ namespace EAGetMail
             }
             else if (reply[3] == 4)
             {
-                length = 7;
+                length = 17;
             }
             else
             {
@@ -2862,6 +2870,7 @@ namespace EAGetMail
                     {
                         throw ex;
                     }
+                    Close();
                     i++;
                     continue;
                 }
@@ -2903,6 +2912,12 @@ namespace EAGetMail
                     m_schannelCredential.Credentials = IntPtr.Zero;
                     m_schannelCredential.CredentialCount = 0u;
                 }
+                if (m_schannelCredential.SupportedAlgs != IntPtr.Zero)
+                {
+                    Marshal.FreeHGlobal(m_schannelCredential.SupportedAlgs);
+                    m_schannelCredential.SupportedAlgs = IntPtr.Zero;
+                    m_schannelCredential.SupportedAlgCount = 0u;
+                }
                 if (m_contextCreated)
                 {
                     SspiNative.DeleteSecurityContext(ref m_contextHandle);
@@ -2920,7 +2935,7 @@ namespace EAGetMail
                 m_secured = false;
                 if (m_socket != null)
                 {
-                    m_socket.Shutdown(SocketShutdown.Both);
+                    try { m_socket.Shutdown(SocketShutdown.Both); } catch (Exception) { }
                     m_socket.Close();
                     m_socket = null;
                 }
@@ -3786,7 +3801,7 @@ namespace EAGetMail
                         {
                             break;
                         }
-                        if (j > infoCount)
+                        if (j >= infoCount)
                         {
                             throw new MailServerException("0", reply);
                         }

@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Installs and starts, on 127.0.0.1, the servers that the tests talk to:
+# Installs and starts, on 127.0.0.1 (Dovecot also on ::1), the servers that the tests talk to:
 # Dovecot (POP3/IMAP4, plain, SSL, STARTTLS, APOP, CRAM-MD5, NTLM), Dante (SOCKS4/5) and Squid (HTTP CONNECT).
 # Builds the secur32 stand-in (stubs/secur32). Writes their settings to $TEST_HOME (a new temporary folder)
 # and the ports to $TEST_HOME/env. Usage: source it, or run it with "dovecot" to start Dovecot alone.
@@ -42,7 +42,7 @@ start_dovecot() {
     chown -R dovecot:dovecot "$d/mail"
     cat > "$d/dovecot.conf" <<CONF
 protocols = imap pop3
-listen = 127.0.0.1
+listen = 127.0.0.1, ::1
 base_dir = $d/run
 state_dir = $d/run
 log_path = $d/dovecot.log
@@ -105,6 +105,7 @@ start_dante() {
 logoutput: $d/danted.log
 internal: 127.0.0.1 port = $SOCKS_PORT
 external: 127.0.0.1
+external: ::1
 clientmethod: none
 socksmethod: username none
 user.privileged: root
@@ -114,6 +115,10 @@ client pass {
 }
 socks pass {
   from: 127.0.0.0/8 to: 127.0.0.0/8
+  command: connect
+}
+socks pass {
+  from: 127.0.0.0/8 to: ::1/128
   command: connect
 }
 CONF

@@ -138,11 +138,11 @@ namespace EAGetMail.Tests
             other.RefreshFolderUID(read);
             Assert.NotEqual("", read.UID);
 
-            other.RenameFolder(read, "Done");
-            Assert.NotNull(Folder(other, "Projects/Done"));
+            other.RenameFolder(read, "メール");
+            Assert.NotNull(Folder(other, "Projects/メール"));
             other.SelectFolder(Folder(other, "INBOX"));
             other.GetMailInfos();
-            other.DeleteFolder(Folder(other, "Projects/Done"));
+            other.DeleteFolder(Folder(other, "Projects/メール"));
             Assert.Empty(Folder(other, "Projects").SubFolders);
             Assert.False(client.ExistFolder(child));
             other.Quit();

@@ -35,6 +35,9 @@ namespace EAGetMail.Tests
         {
             Assert.Equal(new[] { "through a proxy" }, ReadThrough(Servers.Proxy(Servers.Pop3("proxy"), SocksProxyProtocol.Socks5, "SOCKS_PORT", 11080)));
             Assert.Equal(new[] { "through a proxy" }, ReadThrough(Servers.Proxy(Servers.Imap4("proxy"), SocksProxyProtocol.Socks5, "SOCKS_PORT", 11080, ProxyUser, Servers.Password)));
+            MailServer byIpv6 = Servers.Proxy(Servers.Pop3("proxy"), SocksProxyProtocol.Socks5, "SOCKS_PORT", 11080);
+            byIpv6.Server = "::1";
+            Assert.Equal(new[] { "through a proxy" }, ReadThrough(byIpv6));
             MailServer wrong = Servers.Proxy(Servers.Pop3("proxy"), SocksProxyProtocol.Socks5, "SOCKS_PORT", 11080, ProxyUser, "wrong");
             Assert.Throws<ProxyServerException>(() => Servers.Connect(wrong));
         }
