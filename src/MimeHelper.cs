@@ -1072,7 +1072,7 @@ namespace EAGetMail
             Encoding textEncoding = Encoding.GetEncoding(charset);
             byte[] nameBytes = textEncoding.GetBytes(fileName);
             string encodedName;
-            // one encoded word, with no line break inside it
+            // one encoded word, with no line break inside it (a byte takes at most three quoted-printable characters)
             if (encoding == HeaderEncodingType.EncodingBase64)
             {
                 byte[] base64 = EncodeBase64(nameBytes, LineLength, "");
